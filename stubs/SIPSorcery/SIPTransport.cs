@@ -1,0 +1,573 @@
+// Stand-in for SIPSorcery (not the real library): the SIP transport and its channels (UDP, TCP,
+// TLS over SslStream, secure WebSocket), with the client and server transactions of RFC 3261
+// section 17: retransmission over UDP, matching by branch, ACK of non-2xx finals.
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace SIPSorcery.SIP;
+
+public abstract class SIPChannel : IDisposable
+{
+    protected SIPChannel(SIPProtocolsEnum protocol) => Protocol = protocol;
+
+    internal SIPProtocolsEnum Protocol { get; }
+    internal Action<SIPChannel, IPEndPoint, string, string>? Received;
+
+    internal abstract void Start();
+
+    /// <summary>Sends to the remote end; host is the name the URI gave (TLS and WSS need it).</summary>
+    internal abstract Task SendAsync(IPEndPoint remote, string host, byte[] data);
+
+    /// <summary>The host:port this side is reached at from the remote end, for Via and Contact.</summary>
+    internal abstract Task<string> LocalHostPortAsync(IPEndPoint remote, string host);
+
+    public abstract void Dispose();
+
+    protected void OnReceived(IPEndPoint remote, string localHostPort, string text) => Received?.Invoke(this, remote, localHostPort, text);
+
+    /// <summary>This side's address in a host:port, or the one routed towards the far end.</summary>
+    internal static IPAddress LocalAddress(string localHostPort, IPAddress remote) =>
+        IPAddress.TryParse(localHostPort.Split(':')[0], out var address) ? address : RouteAddress(remote);
+
+    protected static IPAddress RouteAddress(IPAddress remote)
+    {
+        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        probe.Connect(remote, 9);
+        return ((IPEndPoint)probe.LocalEndPoint).Address;
+    }
+}
+
+public sealed class SIPUDPChannel : SIPChannel
+{
+    private readonly Socket _socket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+
+    public SIPUDPChannel(IPEndPoint endPoint, bool reuseAddress) : base(SIPProtocolsEnum.udp)
+    {
+        _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, reuseAddress);
+        _socket.Bind(endPoint);
+    }
+
+    private int Port => ((IPEndPoint)_socket.LocalEndPoint).Port;
+
+    internal override void Start() => new Thread(ReceiveLoop) { IsBackground = true, Name = "SIP UDP" }.Start();
+
+    private void ReceiveLoop()
+    {
+        var buffer = new byte[65535];
+        while (true)
+        {
+            EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+            int count;
+            try
+            {
+                count = _socket.ReceiveFrom(buffer, ref from);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                continue;
+            }
+            catch
+            {
+                return;
+            }
+
+            var remote = (IPEndPoint)from;
+            OnReceived(remote, $"{RouteAddress(remote.Address)}:{Port}", Encoding.UTF8.GetString(buffer, 0, count));
+        }
+    }
+
+    internal override Task SendAsync(IPEndPoint remote, string host, byte[] data)
+    {
+        _socket.SendTo(data, remote);
+        return Task.CompletedTask;
+    }
+
+    internal override Task<string> LocalHostPortAsync(IPEndPoint remote, string host) =>
+        Task.FromResult($"{RouteAddress(remote.Address)}:{Port}");
+
+    public override void Dispose() => _socket.Close();
+}
+
+/// <summary>
+/// SIP over TCP, or TLS through SslStream. Connections are opened to the far end as needed, from
+/// the given local end point, and requests coming back over them are read like any other.
+/// </summary>
+public sealed class SIPTCPChannel : SIPChannel
+{
+    private readonly IPEndPoint _localEndPoint;
+    private readonly bool _reuseAddress;
+    private readonly bool _noDelay;
+    private readonly ConcurrentDictionary<string, Task<(Stream Stream, TcpClient Client)>> _connections = new();
+
+    public SIPTCPChannel(IPEndPoint endPoint, bool reuseAddress) : this(endPoint, SIPProtocolsEnum.tcp, reuseAddress, false)
+    {
+    }
+
+    public SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol, bool reuseAddress, bool noDelay) : base(protocol)
+    {
+        _localEndPoint = endPoint;
+        _reuseAddress = reuseAddress;
+        _noDelay = noDelay;
+    }
+
+    internal override void Start()
+    {
+    }
+
+    private Task<(Stream Stream, TcpClient Client)> ConnectionAsync(IPEndPoint remote, string host) =>
+        _connections.GetOrAdd(remote.ToString(), _ => ConnectAsync(remote, host));
+
+    private async Task<(Stream, TcpClient)> ConnectAsync(IPEndPoint remote, string host)
+    {
+        try
+        {
+            var client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = _noDelay };
+            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, _reuseAddress);
+            client.Client.Bind(_localEndPoint);
+            await client.ConnectAsync(remote.Address, remote.Port);
+            Stream stream = client.GetStream();
+            if (Protocol == SIPProtocolsEnum.tls)
+            {
+                var ssl = new SslStream(stream);
+                await ssl.AuthenticateAsClientAsync(host);
+                stream = ssl;
+            }
+
+            _ = Task.Run(() => ReadLoopAsync(stream, client, remote));
+            return (stream, client);
+        }
+        catch
+        {
+            _connections.TryRemove(remote.ToString(), out _);
+            throw;
+        }
+    }
+
+    private async Task ReadLoopAsync(Stream stream, TcpClient client, IPEndPoint remote)
+    {
+        var local = (IPEndPoint)client.Client.LocalEndPoint;
+        var localHostPort = $"{(local.Address.Equals(IPAddress.Any) ? RouteAddress(remote.Address) : local.Address)}:{local.Port}";
+        var pending = new List<byte>();
+        var buffer = new byte[8192];
+        try
+        {
+            int count;
+            while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+            {
+                pending.AddRange(buffer.Take(count));
+                while (TakeMessage(pending) is { } message)
+                    OnReceived(remote, localHostPort, message);
+            }
+        }
+        catch
+        {
+        }
+        finally
+        {
+            _connections.TryRemove(remote.ToString(), out _);
+            client.Close();
+        }
+    }
+
+    /// <summary>Cuts one whole message off the front of the stream data (RFC 3261 18.3).</summary>
+    private static string? TakeMessage(List<byte> pending)
+    {
+        while (pending.Count > 0 && pending[0] is (byte)'\r' or (byte)'\n')
+            pending.RemoveAt(0);
+        var text = Encoding.UTF8.GetString(pending.ToArray());
+        var end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        if (end < 0) return null;
+        var length = Regex.Match(text[..end], @"^(?:Content-Length|l)\s*:\s*(\d+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        var total = Encoding.UTF8.GetByteCount(text[..(end + 4)]) + (length.Success ? int.Parse(length.Groups[1].Value) : 0);
+        if (pending.Count < total) return null;
+        var message = Encoding.UTF8.GetString(pending.ToArray(), 0, total);
+        pending.RemoveRange(0, total);
+        return message;
+    }
+
+    internal override async Task SendAsync(IPEndPoint remote, string host, byte[] data)
+    {
+        var (stream, _) = await ConnectionAsync(remote, host);
+        lock (stream)
+            stream.Write(data, 0, data.Length);
+    }
+
+    internal override async Task<string> LocalHostPortAsync(IPEndPoint remote, string host)
+    {
+        var (_, client) = await ConnectionAsync(remote, host);
+        var local = (IPEndPoint)client.Client.LocalEndPoint;
+        return $"{(local.Address.Equals(IPAddress.Any) ? RouteAddress(remote.Address) : local.Address)}:{local.Port}";
+    }
+
+    public override void Dispose()
+    {
+        foreach (var connection in _connections.Values.Where(c => c.Status == TaskStatus.RanToCompletion))
+            connection.Result.Client.Close();
+        _connections.Clear();
+    }
+}
+
+/// <summary>SIP over a secure WebSocket (RFC 7118): one SIP message per text frame, subprotocol "sip".</summary>
+public sealed class SIPClientWebSocketChannel : SIPChannel
+{
+    private readonly string _invalidHost = Guid.NewGuid().ToString("N")[..12] + ".invalid";
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private Task<ClientWebSocket>? _socket;
+
+    public SIPClientWebSocketChannel() : base(SIPProtocolsEnum.wss)
+    {
+    }
+
+    internal override void Start()
+    {
+    }
+
+    private Task<ClientWebSocket> SocketAsync(IPEndPoint remote, string host)
+    {
+        lock (_sendLock)
+        {
+            if (_socket is null || _socket.IsFaulted || _socket is { Status: TaskStatus.RanToCompletion, Result.State: not WebSocketState.Open })
+                _socket = ConnectAsync(remote, host);
+            return _socket;
+        }
+    }
+
+    private async Task<ClientWebSocket> ConnectAsync(IPEndPoint remote, string host)
+    {
+        var socket = new ClientWebSocket();
+        socket.Options.AddSubProtocol("sip");
+        await socket.ConnectAsync(new Uri($"wss://{host}:{remote.Port}"), CancellationToken.None);
+        _ = Task.Run(() => ReadLoopAsync(socket, remote));
+        return socket;
+    }
+
+    private async Task ReadLoopAsync(ClientWebSocket socket, IPEndPoint remote)
+    {
+        var buffer = new byte[8192];
+        var message = new MemoryStream();
+        try
+        {
+            while (socket.State == WebSocketState.Open)
+            {
+                var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                if (result.MessageType == WebSocketMessageType.Close) break;
+                message.Write(buffer, 0, result.Count);
+                if (!result.EndOfMessage) continue;
+                OnReceived(remote, _invalidHost, Encoding.UTF8.GetString(message.ToArray()));
+                message.SetLength(0);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    internal override async Task SendAsync(IPEndPoint remote, string host, byte[] data)
+    {
+        var socket = await SocketAsync(remote, host);
+        await _sendLock.WaitAsync();
+        try
+        {
+            await socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
+    }
+
+    internal override async Task<string> LocalHostPortAsync(IPEndPoint remote, string host)
+    {
+        await SocketAsync(remote, host);
+        return _invalidHost;
+    }
+
+    public override void Dispose()
+    {
+        if (_socket is { Status: TaskStatus.RanToCompletion })
+            _socket.Result.Abort();
+    }
+}
+
+/// <summary>Where a request goes: the channel, the far end, and this side's host:port there.</summary>
+internal sealed class SIPHop
+{
+    internal SIPChannel Channel = null!;
+    internal IPEndPoint Remote = null!;
+    internal string Host = "";
+    internal string LocalHostPort = "";
+
+    internal IPAddress LocalAddress => SIPChannel.LocalAddress(LocalHostPort, Remote.Address);
+
+    internal string Contact(string? user) => ContactValue(Channel.Protocol, user, LocalHostPort);
+
+    internal static string ContactValue(SIPProtocolsEnum protocol, string? user, string hostPort) =>
+        $"<sip:{(string.IsNullOrEmpty(user) ? "" : user + "@")}{hostPort};transport={(protocol == SIPProtocolsEnum.wss ? "ws" : protocol.ToString())}>";
+}
+
+/// <summary>A request sent: its final response (null when none came) and the ACK to repeat.</summary>
+internal sealed class SIPClientTransaction
+{
+    internal SIPRequest Request = null!;
+    internal SIPHop Hop = null!;
+    internal Action<SIPResponse>? Provisional;
+    internal bool GotProvisional;
+    internal byte[]? Ack;
+    internal string? Error;
+    internal readonly TaskCompletionSource<SIPResponse?> Final = new(TaskCreationOptions.RunContinuationsAsynchronously);
+}
+
+public class SIPTransport : IDisposable
+{
+    private const int T1 = 500, T2 = 4000, TimerB = 64 * T1;
+
+    private readonly List<SIPChannel> _channels = new();
+    private readonly ConcurrentDictionary<string, SIPClientTransaction> _clientTransactions = new();
+    private readonly ConcurrentDictionary<string, byte[]?> _serverTransactions = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<SIPRequest?>> _ackWaits = new();
+
+    /// <summary>Every new request (not ACK, not a retransmission) goes here; the user agent sets it.</summary>
+    internal Action<SIPRequest>? RequestReceived;
+
+    public void AddSIPChannel(SIPChannel channel)
+    {
+        channel.Received = OnReceived;
+        _channels.Add(channel);
+        channel.Start();
+    }
+
+    public void Shutdown()
+    {
+        foreach (var channel in _channels)
+            channel.Dispose();
+        _channels.Clear();
+        foreach (var transaction in _clientTransactions.Values)
+            transaction.Final.TrySetResult(null);
+        foreach (var wait in _ackWaits.Values)
+            wait.TrySetResult(null);
+    }
+
+    public void Dispose() => Shutdown();
+
+    internal static string NewTag() => Guid.NewGuid().ToString("N")[..10];
+
+    internal async Task<SIPHop> ResolveAsync(SIPURI uri, SIPEndPoint? outboundProxy = null)
+    {
+        var channel = _channels.FirstOrDefault(c => c.Protocol == uri.Protocol) ?? _channels.FirstOrDefault()
+            ?? throw new InvalidOperationException("The SIP transport has no channel.");
+        IPEndPoint remote;
+        if (outboundProxy is not null)
+        {
+            remote = outboundProxy.EndPoint;
+        }
+        else
+        {
+            var address = IPAddress.TryParse(uri.Host.Trim('[', ']'), out var ip)
+                ? ip
+                : (await Dns.GetHostAddressesAsync(uri.Host)).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+            var port = uri.Port > 0 ? uri.Port : channel.Protocol switch
+            {
+                SIPProtocolsEnum.tls => 5061,
+                SIPProtocolsEnum.wss => 443,
+                _ => 5060,
+            };
+            remote = new IPEndPoint(address, port);
+        }
+
+        return new SIPHop
+        {
+            Channel = channel,
+            Remote = remote,
+            Host = uri.Host,
+            LocalHostPort = await channel.LocalHostPortAsync(remote, uri.Host),
+        };
+    }
+
+    /// <summary>A new request with Via (fresh branch), Max-Forwards, From, To, Call-ID and CSeq.</summary>
+    internal static SIPRequest NewRequest(string method, SIPURI uri, SIPHop hop, string from, string to, string callId, int cseq)
+    {
+        var header = new SIPHeader();
+        var protocol = hop.Channel.Protocol.ToString().ToUpperInvariant();
+        header.Add("Via", $"SIP/2.0/{protocol} {hop.LocalHostPort};branch=z9hG4bK{Guid.NewGuid():N};rport");
+        header.Add("Max-Forwards", "70");
+        header.Add("From", from);
+        header.Add("To", to);
+        header.Add("Call-ID", callId);
+        header.Add("CSeq", $"{cseq} {method}");
+        return new SIPRequest(method, uri, header, "");
+    }
+
+    /// <summary>A response to a request, with its Via, From, To (tagged), Call-ID and CSeq.</summary>
+    internal static SIPResponse NewResponse(SIPRequest request, int code, string reason, string? toTag)
+    {
+        var header = new SIPHeader();
+        foreach (var via in request.Header.GetAll("Via"))
+            header.Add("Via", via);
+        header.Add("From", request.Header.Get("From") ?? "");
+        var to = request.Header.Get("To") ?? "";
+        header.Add("To", toTag is not null && request.Header.ToTag is null ? $"{to};tag={toTag}" : to);
+        header.Add("Call-ID", request.Header.CallId);
+        header.Add("CSeq", request.Header.Get("CSeq") ?? "");
+        return new SIPResponse(code, reason, header, "");
+    }
+
+    private static string Key(SIPHeader header, string method) => header.Branch + "|" + method;
+
+    internal Task SendRawAsync(SIPHop hop, byte[] data) => hop.Channel.SendAsync(hop.Remote, hop.Host, data);
+
+    /// <summary>Sends a request as a client transaction; provisional responses go to the callback.</summary>
+    internal SIPClientTransaction SendRequest(SIPRequest request, SIPHop hop, Action<SIPResponse>? provisional = null)
+    {
+        var transaction = new SIPClientTransaction { Request = request, Hop = hop, Provisional = provisional };
+        var key = Key(request.Header, request.Method);
+        _clientTransactions[key] = transaction;
+        _ = RunClientTransactionAsync(transaction, key);
+        return transaction;
+    }
+
+    private async Task RunClientTransactionAsync(SIPClientTransaction transaction, string key)
+    {
+        var data = Encoding.UTF8.GetBytes(transaction.Request.ToString());
+        var invite = transaction.Request.Method == "INVITE";
+        var clock = Stopwatch.StartNew();
+        var interval = T1;
+        try
+        {
+            await SendRawAsync(transaction.Hop, data);
+            while (!transaction.Final.Task.IsCompleted)
+            {
+                // An INVITE that is ringing waits up to three minutes for its answer (Timer C).
+                if (clock.ElapsedMilliseconds > (invite && transaction.GotProvisional ? 180_000 : TimerB))
+                {
+                    transaction.Error = "No final response within the transaction timeout.";
+                    break;
+                }
+
+                await Task.WhenAny(transaction.Final.Task, Task.Delay(interval));
+                if (transaction.Final.Task.IsCompleted) break;
+                if (transaction.Hop.Channel.Protocol == SIPProtocolsEnum.udp && !(invite && transaction.GotProvisional))
+                    await SendRawAsync(transaction.Hop, data);
+                interval = Math.Min(interval * 2, T2);
+            }
+        }
+        catch (Exception ex)
+        {
+            transaction.Error = ex.Message;
+        }
+
+        transaction.Final.TrySetResult(null);
+        await Task.Delay(TimerB);
+        _clientTransactions.TryRemove(key, out _);
+    }
+
+    private void OnReceived(SIPChannel channel, IPEndPoint remote, string localHostPort, string text)
+    {
+        switch (SIPHeader.ParseMessage(text))
+        {
+            case SIPResponse response:
+                OnResponse(response);
+                break;
+            case SIPRequest request:
+                request.Channel = channel;
+                request.LocalHostPort = localHostPort;
+                request.RemoteSIPEndPoint = new SIPEndPoint(channel.Protocol, remote);
+                OnRequest(request);
+                break;
+        }
+    }
+
+    private void OnResponse(SIPResponse response)
+    {
+        if (!_clientTransactions.TryGetValue(Key(response.Header, response.Header.CSeqMethod), out var transaction))
+            return;
+
+        if (response.StatusCode < 200)
+        {
+            if (transaction.Final.Task.IsCompleted) return;
+            transaction.GotProvisional = true;
+            transaction.Provisional?.Invoke(response);
+            return;
+        }
+
+        if (transaction.Final.Task.IsCompleted)
+        {
+            // A repeated final response: repeat the ACK.
+            if (transaction.Ack is not null) _ = SendRawAsync(transaction.Hop, transaction.Ack);
+            return;
+        }
+
+        if (transaction.Request.Method == "INVITE" && response.StatusCode >= 300)
+        {
+            // RFC 3261 17.1.1.3: the ACK of a non-2xx final belongs to the INVITE's transaction.
+            var invite = transaction.Request;
+            var ack = NewRequest("ACK", invite.URI, transaction.Hop, invite.Header.Get("From")!, response.Header.Get("To")!, invite.Header.CallId, invite.Header.CSeq);
+            ack.Header.Set("Via", invite.Header.Get("Via")!);
+            foreach (var route in invite.Header.GetAll("Route"))
+                ack.Header.Add("Route", route);
+            transaction.Ack = Encoding.UTF8.GetBytes(ack.ToString());
+            _ = SendRawAsync(transaction.Hop, transaction.Ack);
+        }
+
+        transaction.Final.TrySetResult(response);
+    }
+
+    private void OnRequest(SIPRequest request)
+    {
+        if (request.Method == "ACK")
+        {
+            if (_ackWaits.TryRemove(request.Header.CallId + "|" + request.Header.CSeq, out var wait))
+                wait.TrySetResult(request);
+            return;
+        }
+
+        var key = Key(request.Header, request.Method);
+        if (_serverTransactions.TryGetValue(key, out var last))
+        {
+            // A retransmission: answer with the last response again, if there is one yet.
+            if (last is not null) _ = request.Channel!.SendAsync(request.RemoteSIPEndPoint!.EndPoint, "", last);
+            return;
+        }
+
+        _serverTransactions[key] = null;
+        _ = Task.Delay(TimerB).ContinueWith(_ => _serverTransactions.TryRemove(key, out var _));
+        RequestReceived?.Invoke(request);
+    }
+
+    /// <summary>
+    /// Sends a response back the way the request came. A final response to an INVITE is repeated
+    /// over UDP until its ACK arrives; the task gives that ACK, or null when none came.
+    /// </summary>
+    internal Task<SIPRequest?> SendResponse(SIPRequest request, SIPResponse response)
+    {
+        var data = Encoding.UTF8.GetBytes(response.ToString());
+        var key = Key(request.Header, request.Method);
+        if (_serverTransactions.ContainsKey(key)) _serverTransactions[key] = data;
+        var send = () => request.Channel!.SendAsync(request.RemoteSIPEndPoint!.EndPoint, "", data);
+        _ = send();
+        if (request.Method != "INVITE" || response.StatusCode < 200)
+            return Task.FromResult<SIPRequest?>(null);
+
+        var wait = new TaskCompletionSource<SIPRequest?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _ackWaits[request.Header.CallId + "|" + request.Header.CSeq] = wait;
+        _ = RepeatUntilAckAsync(wait, request.Channel!.Protocol == SIPProtocolsEnum.udp ? send : null);
+        return wait.Task;
+    }
+
+    private static async Task RepeatUntilAckAsync(TaskCompletionSource<SIPRequest?> wait, Func<Task>? send)
+    {
+        var clock = Stopwatch.StartNew();
+        for (var interval = T1; clock.ElapsedMilliseconds < TimerB; interval = Math.Min(interval * 2, T2))
+        {
+            if (await Task.WhenAny(wait.Task, Task.Delay(interval)) == wait.Task) return;
+            if (send is not null) await send();
+        }
+
+        wait.TrySetResult(null);
+    }
+}
