@@ -795,7 +795,7 @@ public class MainForm : Form
         try
         {
             // A SIP shutdown failure must not block wiping local data.
-            await _sipService.DisconnectAsync(gracefulClose: true);
+            await _sipService.DisconnectAsync(sendUnregister: true);
         }
         catch
         {
@@ -846,7 +846,7 @@ public class MainForm : Form
         {
             try
             {
-                await _sipService.DisconnectAsync(gracefulClose: true);
+                await _sipService.DisconnectAsync(sendUnregister: true);
             }
             catch
             {

@@ -50,7 +50,7 @@ public partial class CallHistoryPage : UserControl
         PersistAndRefresh();
     }
 
-    public void CompleteCall(Guid? id, string status, string? recordingPath)
+    public void CompleteCall(Guid? id, string status, string? recordingPath = null)
     {
         if (id == null) return;
         var record = Find(id.Value);
