@@ -60,7 +60,8 @@ public class MainForm : Form
         FormClosing += MainForm_FormClosing;
 
         pnlHeader.Dock = DockStyle.Top;
-        pnlHeader.Height = 72;
+        // The full width first, so the right-anchored status label keeps its place when docked.
+        pnlHeader.Size = new Size(1420, 72);
         pnlHeader.FillColor = Theme.Surface;
 
         btnMenu.Location = new Point(18, 16);

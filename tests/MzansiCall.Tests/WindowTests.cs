@@ -1,0 +1,55 @@
+using MzansiCall.Models;
+using MzansiCall.Services;
+using MzansiCall.Views;
+
+namespace MzansiCall.Tests;
+
+public class WindowTests : StorageTest
+{
+    [Fact]
+    public void The_diagnostics_report_lists_each_validation_error_or_ok()
+    {
+        var settings = new AppSettings();
+        settings.Sip.Port = 0;
+        using var page = new DiagnosticsPage();
+        page.Initialize(settings, new SipService());
+        var log = Ui.Field<RichTextBox>(page, "txtLog");
+
+        Ui.Click(page, "btnRun_Click");
+        Assert.Contains("Configuration validation errors:", log.Text);
+        foreach (var error in new[] { "SIP Server", "Username", "Domain", "Login", "Password" })
+            Assert.Contains($"- {error} is required.", log.Text);
+        Assert.Contains("- SIP Port must be between 1 and 65535.", log.Text);
+
+        settings.Sip = new SipSettings { SipServer = "127.0.0.1", Username = "1001", Domain = "example.test", Login = "1001", Password = "secret", Transport = "tcp" };
+        Ui.Click(page, "btnRun_Click");
+        Assert.Contains("Configuration validation: OK", log.Text);
+        Assert.Contains("Server: 127.0.0.1:5060", log.Text);
+    }
+
+    [Fact]
+    public void The_main_window_shows_each_page_and_switches_to_compact_mode()
+    {
+        using var main = new MainForm();
+        main.Show();
+        Application.DoEvents();
+        var host = Ui.Field<Panel>(main, "pnlPageHost");
+        Assert.IsType<PhonePage>(Assert.Single(host.Controls.Cast<Control>()));
+        var status = Ui.Field<Label>(main, "lblConnection");
+        Assert.Equal("●  Offline", status.Text);
+        Assert.True(Ui.Field<Control>(main, "pnlHeader").ClientRectangle.Contains(status.Bounds));
+
+        foreach (var (handler, page) in new[] { ("btnContacts_Click", typeof(ContactsPage)), ("btnHistory_Click", typeof(CallHistoryPage)), ("btnSettings_Click", typeof(SettingsPage)), ("btnDiagnostics_Click", typeof(DiagnosticsPage)), ("btnPhone_Click", typeof(PhonePage)) })
+        {
+            Ui.Click(main, handler);
+            Assert.IsType(page, Assert.Single(host.Controls.Cast<Control>()));
+        }
+
+        Ui.Click(main, "btnMenu_Click");
+        Assert.Equal(new Size(500, 950), main.ClientSize);
+        Assert.False(Ui.Field<Control>(main, "pnlSidebar").Visible);
+        Ui.Click(main, "btnContacts_Click");
+        Assert.True(Ui.Field<Control>(main, "pnlSidebar").Visible);
+        Assert.IsType<ContactsPage>(Assert.Single(host.Controls.Cast<Control>()));
+    }
+}
