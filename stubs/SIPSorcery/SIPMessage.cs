@@ -137,11 +137,13 @@ public sealed class SIPHeader
     internal void Add(string name, string value) =>
         _lines.Add(new(CompactNames.TryGetValue(name, out var full) ? full : name, value));
 
+    /// <summary>Replaces the header's lines with one, in the place of the first.</summary>
     internal void Set(string name, string value)
     {
+        var at = _lines.FindIndex(l => string.Equals(l.Key, name, StringComparison.OrdinalIgnoreCase));
         _lines.RemoveAll(l => string.Equals(l.Key, name, StringComparison.OrdinalIgnoreCase));
+        _lines.Insert(at < 0 ? _lines.Count : at, new(name, value));
         _from = null;
-        Add(name, value);
     }
 
     /// <summary>A ;name=value parameter of a header value or URI parameter list.</summary>
