@@ -392,8 +392,8 @@ public sealed class SipService : IDisposable
     }
 
     /// <summary>
-    /// Hangup ends an established call and Cancel ends an outgoing one not yet answered. CallEnded
-    /// is raised even when no call existed.
+    /// Hangup ends an established call and Cancel ends one not yet answered (an outgoing one, or a
+    /// ringing incoming one, which is no longer pending). CallEnded is raised even when no call existed.
     /// </summary>
     public Task HangupAsync()
     {
@@ -409,6 +409,8 @@ public sealed class SipService : IDisposable
             CallStateChanged?.Invoke(this, "Hangup error: " + ex.Message);
         }
 
+        _pendingIncomingRequest = null;
+        _pendingIncomingUas = null;
         CloseMedia();
         _muted = false;
         _onHold = false;
