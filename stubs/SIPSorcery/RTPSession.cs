@@ -33,9 +33,10 @@ public class RTPSession : IDisposable
     internal string CreateOffer(IPAddress localAddress, string direction = "sendrecv") =>
         Sdp(localAddress, _formats.Append(TelephoneEvent), direction);
 
-    /// <summary>Answers an offer with the formats both sides have, in the offer's order and payload types.</summary>
+    /// <summary>Answers an offer with the formats both sides have, in its order and payload types; no offer gets one.</summary>
     internal string CreateAnswer(string offer, IPAddress localAddress)
     {
+        if (!offer.Contains("m=audio")) return CreateOffer(localAddress);
         var agreed = Agree(offer);
         var direction = Regex.Match(offer, @"^a=(sendonly|recvonly|inactive)", RegexOptions.Multiline).Groups[1].Value switch
         {

@@ -129,39 +129,23 @@ public class SIPRegistrationUserAgent
         }
     }
 
-    /// <summary>One REGISTER, answered once with a digest if the registrar challenges it.</summary>
+    /// <summary>One REGISTER, answered with a digest if the registrar challenges it.</summary>
     private async Task<(SIPResponse? Response, string? Error)> RegisterAsync(int expiry)
     {
         try
         {
             var hop = await _transport.ResolveAsync(_registrar);
-            var registrarUri = SIPURI.ParseSIPURI(_registrar.ToString());
-            var displayName = string.IsNullOrEmpty(UserDisplayName) ? "" : $"\"{UserDisplayName}\" ";
-            (string Name, string Value)? authorization = null;
-            for (var attempt = 0; ; attempt++)
+            var aor = UserDisplayName is { Length: > 0 } name ? $"\"{name}\" <{AddressOfRecord}>" : $"<{AddressOfRecord}>";
+            var (response, transaction) = await _transport.SendAuthenticatedAsync(hop, authorization =>
             {
-                var request = SIPTransport.NewRequest("REGISTER", registrarUri, hop, $"{displayName}<{AddressOfRecord}>;tag={_fromTag}",
-                    $"{displayName}<{AddressOfRecord}>", _callId, Interlocked.Increment(ref _cseq));
+                var request = SIPTransport.NewRequest("REGISTER", _registrar, hop, $"{aor};tag={_fromTag}", aor, _callId, Interlocked.Increment(ref _cseq));
                 request.Header.Add("Contact", $"{hop.Contact(_sendUsernameInContactHeader ? _username : null)};expires={expiry}");
                 request.Header.Add("Expires", expiry.ToString());
-                if (!string.IsNullOrEmpty(UserAgent)) request.Header.Add("User-Agent", UserAgent!);
+                if (UserAgent is { Length: > 0 } userAgent) request.Header.Add("User-Agent", userAgent);
                 if (authorization is { } auth) request.Header.Add(auth.Name, auth.Value);
-
-                var transaction = _transport.SendRequest(request, hop);
-                var response = await transaction.Final.Task;
-                if (response is null)
-                    return (null, transaction.Error ?? "No response from the registrar.");
-
-                var challenge = response.Header.Get(response.StatusCode == 407 ? "Proxy-Authenticate" : "WWW-Authenticate");
-                if (response.StatusCode is 401 or 407 && attempt == 0 && challenge is not null)
-                {
-                    authorization = (response.StatusCode == 407 ? "Proxy-Authorization" : "Authorization",
-                        SIPDigest.Authorize(challenge, "REGISTER", registrarUri.ToString(), _username, _password));
-                    continue;
-                }
-
-                return (response, null);
-            }
+                return request;
+            }, _username, _password);
+            return (response, response is null ? transaction.Error ?? "No response from the registrar." : null);
         }
         catch (Exception ex)
         {

@@ -1,6 +1,6 @@
 // Stand-in for SIPSorcery (not the real library): the SIP transport and its channels (UDP, TCP,
-// TLS over SslStream, secure WebSocket), with the client and server transactions of RFC 3261
-// section 17: retransmission over UDP, matching by branch, ACK of non-2xx finals.
+// TLS through SslStream, secure WebSocket), with the transactions of RFC 3261 section 17:
+// retransmission over UDP, matching by branch, the ACK of a non-2xx final response.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
@@ -17,21 +17,18 @@ public abstract class SIPChannel : IDisposable
     protected SIPChannel(SIPProtocolsEnum protocol) => Protocol = protocol;
 
     internal SIPProtocolsEnum Protocol { get; }
+
+    /// <summary>Raised with the far end, this side's host:port towards it, and the message.</summary>
     internal Action<SIPChannel, IPEndPoint, string, string>? Received;
 
-    internal abstract void Start();
-
-    /// <summary>Sends to the remote end; host is the name the URI gave (TLS and WSS need it).</summary>
+    /// <summary>Sends to the far end; host is the name the URI gave, which TLS and WSS need.</summary>
     internal abstract Task SendAsync(IPEndPoint remote, string host, byte[] data);
 
-    /// <summary>The host:port this side is reached at from the remote end, for Via and Contact.</summary>
+    /// <summary>This side's host:port as the far end reaches it, for Via and Contact.</summary>
     internal abstract Task<string> LocalHostPortAsync(IPEndPoint remote, string host);
 
     public abstract void Dispose();
 
-    protected void OnReceived(IPEndPoint remote, string localHostPort, string text) => Received?.Invoke(this, remote, localHostPort, text);
-
-    /// <summary>This side's address in a host:port, or the one routed towards the far end.</summary>
     internal static IPAddress LocalAddress(string localHostPort, IPAddress remote) =>
         IPAddress.TryParse(localHostPort.Split(':')[0], out var address) ? address : RouteAddress(remote);
 
@@ -51,11 +48,10 @@ public sealed class SIPUDPChannel : SIPChannel
     {
         _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, reuseAddress);
         _socket.Bind(endPoint);
+        new Thread(ReceiveLoop) { IsBackground = true, Name = "SIP UDP" }.Start();
     }
 
-    private int Port => ((IPEndPoint)_socket.LocalEndPoint).Port;
-
-    internal override void Start() => new Thread(ReceiveLoop) { IsBackground = true, Name = "SIP UDP" }.Start();
+    private string HostPort(IPEndPoint remote) => $"{RouteAddress(remote.Address)}:{((IPEndPoint)_socket.LocalEndPoint).Port}";
 
     private void ReceiveLoop()
     {
@@ -77,8 +73,7 @@ public sealed class SIPUDPChannel : SIPChannel
                 return;
             }
 
-            var remote = (IPEndPoint)from;
-            OnReceived(remote, $"{RouteAddress(remote.Address)}:{Port}", Encoding.UTF8.GetString(buffer, 0, count));
+            Received?.Invoke(this, (IPEndPoint)from, HostPort((IPEndPoint)from), Encoding.UTF8.GetString(buffer, 0, count));
         }
     }
 
@@ -88,22 +83,21 @@ public sealed class SIPUDPChannel : SIPChannel
         return Task.CompletedTask;
     }
 
-    internal override Task<string> LocalHostPortAsync(IPEndPoint remote, string host) =>
-        Task.FromResult($"{RouteAddress(remote.Address)}:{Port}");
+    internal override Task<string> LocalHostPortAsync(IPEndPoint remote, string host) => Task.FromResult(HostPort(remote));
 
     public override void Dispose() => _socket.Close();
 }
 
 /// <summary>
-/// SIP over TCP, or TLS through SslStream. Connections are opened to the far end as needed, from
-/// the given local end point, and requests coming back over them are read like any other.
+/// SIP over TCP, or TLS through SslStream: a connection to each far end, opened from the given
+/// local end point when first needed; requests that come back over it are read like the rest.
 /// </summary>
 public sealed class SIPTCPChannel : SIPChannel
 {
     private readonly IPEndPoint _localEndPoint;
     private readonly bool _reuseAddress;
     private readonly bool _noDelay;
-    private readonly ConcurrentDictionary<string, Task<(Stream Stream, TcpClient Client)>> _connections = new();
+    private readonly ConcurrentDictionary<string, Task<(Stream Stream, string HostPort)>> _connections = new();
 
     public SIPTCPChannel(IPEndPoint endPoint, bool reuseAddress) : this(endPoint, SIPProtocolsEnum.tcp, reuseAddress, false)
     {
@@ -116,14 +110,10 @@ public sealed class SIPTCPChannel : SIPChannel
         _noDelay = noDelay;
     }
 
-    internal override void Start()
-    {
-    }
-
-    private Task<(Stream Stream, TcpClient Client)> ConnectionAsync(IPEndPoint remote, string host) =>
+    private Task<(Stream Stream, string HostPort)> ConnectionAsync(IPEndPoint remote, string host) =>
         _connections.GetOrAdd(remote.ToString(), _ => ConnectAsync(remote, host));
 
-    private async Task<(Stream, TcpClient)> ConnectAsync(IPEndPoint remote, string host)
+    private async Task<(Stream, string)> ConnectAsync(IPEndPoint remote, string host)
     {
         try
         {
@@ -139,8 +129,9 @@ public sealed class SIPTCPChannel : SIPChannel
                 stream = ssl;
             }
 
-            _ = Task.Run(() => ReadLoopAsync(stream, client, remote));
-            return (stream, client);
+            var hostPort = $"{RouteAddress(remote.Address)}:{((IPEndPoint)client.Client.LocalEndPoint).Port}";
+            _ = Task.Run(() => ReadLoopAsync(stream, remote, hostPort));
+            return (stream, hostPort);
         }
         catch
         {
@@ -149,10 +140,8 @@ public sealed class SIPTCPChannel : SIPChannel
         }
     }
 
-    private async Task ReadLoopAsync(Stream stream, TcpClient client, IPEndPoint remote)
+    private async Task ReadLoopAsync(Stream stream, IPEndPoint remote, string hostPort)
     {
-        var local = (IPEndPoint)client.Client.LocalEndPoint;
-        var localHostPort = $"{(local.Address.Equals(IPAddress.Any) ? RouteAddress(remote.Address) : local.Address)}:{local.Port}";
         var pending = new List<byte>();
         var buffer = new byte[8192];
         try
@@ -162,20 +151,18 @@ public sealed class SIPTCPChannel : SIPChannel
             {
                 pending.AddRange(buffer.Take(count));
                 while (TakeMessage(pending) is { } message)
-                    OnReceived(remote, localHostPort, message);
+                    Received?.Invoke(this, remote, hostPort, message);
             }
         }
         catch
         {
         }
-        finally
-        {
-            _connections.TryRemove(remote.ToString(), out _);
-            client.Close();
-        }
+
+        _connections.TryRemove(remote.ToString(), out _);
+        stream.Dispose();
     }
 
-    /// <summary>Cuts one whole message off the front of the stream data (RFC 3261 18.3).</summary>
+    /// <summary>Cuts one whole message, by its Content-Length, off the front of the stream (RFC 3261 18.3).</summary>
     private static string? TakeMessage(List<byte> pending)
     {
         while (pending.Count > 0 && pending[0] is (byte)'\r' or (byte)'\n')
@@ -198,53 +185,43 @@ public sealed class SIPTCPChannel : SIPChannel
             stream.Write(data, 0, data.Length);
     }
 
-    internal override async Task<string> LocalHostPortAsync(IPEndPoint remote, string host)
-    {
-        var (_, client) = await ConnectionAsync(remote, host);
-        var local = (IPEndPoint)client.Client.LocalEndPoint;
-        return $"{(local.Address.Equals(IPAddress.Any) ? RouteAddress(remote.Address) : local.Address)}:{local.Port}";
-    }
+    internal override async Task<string> LocalHostPortAsync(IPEndPoint remote, string host) => (await ConnectionAsync(remote, host)).HostPort;
 
     public override void Dispose()
     {
         foreach (var connection in _connections.Values.Where(c => c.Status == TaskStatus.RanToCompletion))
-            connection.Result.Client.Close();
-        _connections.Clear();
+            connection.Result.Stream.Dispose();
     }
 }
 
-/// <summary>SIP over a secure WebSocket (RFC 7118): one SIP message per text frame, subprotocol "sip".</summary>
+/// <summary>SIP over a secure WebSocket (RFC 7118): subprotocol "sip", one message per text frame.</summary>
 public sealed class SIPClientWebSocketChannel : SIPChannel
 {
     private readonly string _invalidHost = Guid.NewGuid().ToString("N")[..12] + ".invalid";
+    private readonly SemaphoreSlim _connectLock = new(1, 1);
     private readonly SemaphoreSlim _sendLock = new(1, 1);
-    private Task<ClientWebSocket>? _socket;
+    private ClientWebSocket? _socket;
 
     public SIPClientWebSocketChannel() : base(SIPProtocolsEnum.wss)
     {
     }
 
-    internal override void Start()
+    private async Task<ClientWebSocket> SocketAsync(IPEndPoint remote, string host)
     {
-    }
-
-    private Task<ClientWebSocket> SocketAsync(IPEndPoint remote, string host)
-    {
-        lock (_sendLock)
+        await _connectLock.WaitAsync();
+        try
         {
-            if (_socket is null || _socket.IsFaulted || _socket is { Status: TaskStatus.RanToCompletion, Result.State: not WebSocketState.Open })
-                _socket = ConnectAsync(remote, host);
-            return _socket;
+            if (_socket?.State == WebSocketState.Open) return _socket;
+            var socket = new ClientWebSocket();
+            socket.Options.AddSubProtocol("sip");
+            await socket.ConnectAsync(new Uri($"wss://{host}:{remote.Port}"), CancellationToken.None);
+            _ = Task.Run(() => ReadLoopAsync(socket, remote));
+            return _socket = socket;
         }
-    }
-
-    private async Task<ClientWebSocket> ConnectAsync(IPEndPoint remote, string host)
-    {
-        var socket = new ClientWebSocket();
-        socket.Options.AddSubProtocol("sip");
-        await socket.ConnectAsync(new Uri($"wss://{host}:{remote.Port}"), CancellationToken.None);
-        _ = Task.Run(() => ReadLoopAsync(socket, remote));
-        return socket;
+        finally
+        {
+            _connectLock.Release();
+        }
     }
 
     private async Task ReadLoopAsync(ClientWebSocket socket, IPEndPoint remote)
@@ -253,13 +230,13 @@ public sealed class SIPClientWebSocketChannel : SIPChannel
         var message = new MemoryStream();
         try
         {
-            while (socket.State == WebSocketState.Open)
+            while (true)
             {
                 var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                if (result.MessageType == WebSocketMessageType.Close) break;
+                if (result.MessageType == WebSocketMessageType.Close) return;
                 message.Write(buffer, 0, result.Count);
                 if (!result.EndOfMessage) continue;
-                OnReceived(remote, _invalidHost, Encoding.UTF8.GetString(message.ToArray()));
+                Received?.Invoke(this, remote, _invalidHost, Encoding.UTF8.GetString(message.ToArray()));
                 message.SetLength(0);
             }
         }
@@ -288,11 +265,7 @@ public sealed class SIPClientWebSocketChannel : SIPChannel
         return _invalidHost;
     }
 
-    public override void Dispose()
-    {
-        if (_socket is { Status: TaskStatus.RanToCompletion })
-            _socket.Result.Abort();
-    }
+    public override void Dispose() => _socket?.Abort();
 }
 
 /// <summary>Where a request goes: the channel, the far end, and this side's host:port there.</summary>
@@ -332,20 +305,18 @@ public class SIPTransport : IDisposable
     private readonly ConcurrentDictionary<string, byte[]?> _serverTransactions = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<SIPRequest?>> _ackWaits = new();
 
-    /// <summary>Every new request (not ACK, not a retransmission) goes here; the user agent sets it.</summary>
+    /// <summary>Every new request (not an ACK, not a retransmission) goes here; the user agent sets it.</summary>
     internal Action<SIPRequest>? RequestReceived;
 
     public void AddSIPChannel(SIPChannel channel)
     {
         channel.Received = OnReceived;
         _channels.Add(channel);
-        channel.Start();
     }
 
     public void Shutdown()
     {
-        foreach (var channel in _channels)
-            channel.Dispose();
+        _channels.ForEach(c => c.Dispose());
         _channels.Clear();
         foreach (var transaction in _clientTransactions.Values)
             transaction.Final.TrySetResult(null);
@@ -357,44 +328,23 @@ public class SIPTransport : IDisposable
 
     internal static string NewTag() => Guid.NewGuid().ToString("N")[..10];
 
-    internal async Task<SIPHop> ResolveAsync(SIPURI uri, SIPEndPoint? outboundProxy = null)
+    internal async Task<SIPHop> ResolveAsync(SIPURI uri)
     {
         var channel = _channels.FirstOrDefault(c => c.Protocol == uri.Protocol) ?? _channels.FirstOrDefault()
             ?? throw new InvalidOperationException("The SIP transport has no channel.");
-        IPEndPoint remote;
-        if (outboundProxy is not null)
-        {
-            remote = outboundProxy.EndPoint;
-        }
-        else
-        {
-            var address = IPAddress.TryParse(uri.Host.Trim('[', ']'), out var ip)
-                ? ip
-                : (await Dns.GetHostAddressesAsync(uri.Host)).First(a => a.AddressFamily == AddressFamily.InterNetwork);
-            var port = uri.Port > 0 ? uri.Port : channel.Protocol switch
-            {
-                SIPProtocolsEnum.tls => 5061,
-                SIPProtocolsEnum.wss => 443,
-                _ => 5060,
-            };
-            remote = new IPEndPoint(address, port);
-        }
-
-        return new SIPHop
-        {
-            Channel = channel,
-            Remote = remote,
-            Host = uri.Host,
-            LocalHostPort = await channel.LocalHostPortAsync(remote, uri.Host),
-        };
+        var address = IPAddress.TryParse(uri.Host.Trim('[', ']'), out var ip)
+            ? ip
+            : (await Dns.GetHostAddressesAsync(uri.Host)).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+        var defaultPort = channel.Protocol switch { SIPProtocolsEnum.tls => 5061, SIPProtocolsEnum.wss => 443, _ => 5060 };
+        var remote = new IPEndPoint(address, uri.Port > 0 ? uri.Port : defaultPort);
+        return new SIPHop { Channel = channel, Remote = remote, Host = uri.Host, LocalHostPort = await channel.LocalHostPortAsync(remote, uri.Host) };
     }
 
-    /// <summary>A new request with Via (fresh branch), Max-Forwards, From, To, Call-ID and CSeq.</summary>
+    /// <summary>A new request with Via (a fresh branch), Max-Forwards, From, To, Call-ID and CSeq.</summary>
     internal static SIPRequest NewRequest(string method, SIPURI uri, SIPHop hop, string from, string to, string callId, int cseq)
     {
         var header = new SIPHeader();
-        var protocol = hop.Channel.Protocol.ToString().ToUpperInvariant();
-        header.Add("Via", $"SIP/2.0/{protocol} {hop.LocalHostPort};branch=z9hG4bK{Guid.NewGuid():N};rport");
+        header.Add("Via", $"SIP/2.0/{hop.Channel.Protocol.ToString().ToUpperInvariant()} {hop.LocalHostPort};branch=z9hG4bK{Guid.NewGuid():N};rport");
         header.Add("Max-Forwards", "70");
         header.Add("From", from);
         header.Add("To", to);
@@ -403,7 +353,7 @@ public class SIPTransport : IDisposable
         return new SIPRequest(method, uri, header, "");
     }
 
-    /// <summary>A response to a request, with its Via, From, To (tagged), Call-ID and CSeq.</summary>
+    /// <summary>A response with the request's Via, From, To (tagged if it has no tag), Call-ID and CSeq.</summary>
     internal static SIPResponse NewResponse(SIPRequest request, int code, string reason, string? toTag)
     {
         var header = new SIPHeader();
@@ -431,29 +381,53 @@ public class SIPTransport : IDisposable
         return transaction;
     }
 
+    /// <summary>
+    /// Sends a request, built anew for each try, and answers one 401/407 challenge with a digest
+    /// (RFC 2617) when a password is known and mayRetry allows it.
+    /// </summary>
+    internal async Task<(SIPResponse? Response, SIPClientTransaction Transaction)> SendAuthenticatedAsync(SIPHop hop,
+        Func<(string Name, string Value)?, SIPRequest> build, string user, string? password,
+        Action<SIPResponse>? provisional = null, Func<bool>? mayRetry = null)
+    {
+        (string Name, string Value)? authorization = null;
+        while (true)
+        {
+            var request = build(authorization);
+            var transaction = SendRequest(request, hop, provisional);
+            var response = await transaction.Final.Task;
+            var challenge = response?.StatusCode switch
+            {
+                401 => response.Header.Get("WWW-Authenticate"),
+                407 => response.Header.Get("Proxy-Authenticate"),
+                _ => null,
+            };
+            if (challenge is null || authorization is not null || password is null || mayRetry?.Invoke() == false)
+                return (response, transaction);
+            authorization = (response!.StatusCode == 407 ? "Proxy-Authorization" : "Authorization",
+                SIPDigest.Authorize(challenge, request.Method, request.URI.ToString(), user, password));
+        }
+    }
+
     private async Task RunClientTransactionAsync(SIPClientTransaction transaction, string key)
     {
         var data = Encoding.UTF8.GetBytes(transaction.Request.ToString());
         var invite = transaction.Request.Method == "INVITE";
         var clock = Stopwatch.StartNew();
-        var interval = T1;
         try
         {
             await SendRawAsync(transaction.Hop, data);
-            while (!transaction.Final.Task.IsCompleted)
+            for (var interval = T1; !transaction.Final.Task.IsCompleted; interval = Math.Min(interval * 2, T2))
             {
-                // An INVITE that is ringing waits up to three minutes for its answer (Timer C).
+                // A ringing INVITE waits up to three minutes for its answer (Timer C).
                 if (clock.ElapsedMilliseconds > (invite && transaction.GotProvisional ? 180_000 : TimerB))
                 {
                     transaction.Error = "No final response within the transaction timeout.";
                     break;
                 }
 
-                await Task.WhenAny(transaction.Final.Task, Task.Delay(interval));
-                if (transaction.Final.Task.IsCompleted) break;
+                if (await Task.WhenAny(transaction.Final.Task, Task.Delay(interval)) == transaction.Final.Task) break;
                 if (transaction.Hop.Channel.Protocol == SIPProtocolsEnum.udp && !(invite && transaction.GotProvisional))
                     await SendRawAsync(transaction.Hop, data);
-                interval = Math.Min(interval * 2, T2);
             }
         }
         catch (Exception ex)
@@ -492,29 +466,28 @@ public class SIPTransport : IDisposable
             if (transaction.Final.Task.IsCompleted) return;
             transaction.GotProvisional = true;
             transaction.Provisional?.Invoke(response);
-            return;
         }
-
-        if (transaction.Final.Task.IsCompleted)
+        else if (transaction.Final.Task.IsCompleted)
         {
             // A repeated final response: repeat the ACK.
             if (transaction.Ack is not null) _ = SendRawAsync(transaction.Hop, transaction.Ack);
-            return;
         }
-
-        if (transaction.Request.Method == "INVITE" && response.StatusCode >= 300)
+        else
         {
-            // RFC 3261 17.1.1.3: the ACK of a non-2xx final belongs to the INVITE's transaction.
-            var invite = transaction.Request;
-            var ack = NewRequest("ACK", invite.URI, transaction.Hop, invite.Header.Get("From")!, response.Header.Get("To")!, invite.Header.CallId, invite.Header.CSeq);
-            ack.Header.Set("Via", invite.Header.Get("Via")!);
-            foreach (var route in invite.Header.GetAll("Route"))
-                ack.Header.Add("Route", route);
-            transaction.Ack = Encoding.UTF8.GetBytes(ack.ToString());
-            _ = SendRawAsync(transaction.Hop, transaction.Ack);
-        }
+            if (transaction.Request.Method == "INVITE" && response.StatusCode >= 300)
+            {
+                // RFC 3261 17.1.1.3: the ACK of a non-2xx final response is part of the INVITE's transaction.
+                var invite = transaction.Request;
+                var ack = NewRequest("ACK", invite.URI, transaction.Hop, invite.Header.Get("From")!, response.Header.Get("To")!, invite.Header.CallId, invite.Header.CSeq);
+                ack.Header.Set("Via", invite.Header.Get("Via")!);
+                foreach (var route in invite.Header.GetAll("Route"))
+                    ack.Header.Add("Route", route);
+                transaction.Ack = Encoding.UTF8.GetBytes(ack.ToString());
+                _ = SendRawAsync(transaction.Hop, transaction.Ack);
+            }
 
-        transaction.Final.TrySetResult(response);
+            transaction.Final.TrySetResult(response);
+        }
     }
 
     private void OnRequest(SIPRequest request)
@@ -529,7 +502,7 @@ public class SIPTransport : IDisposable
         var key = Key(request.Header, request.Method);
         if (_serverTransactions.TryGetValue(key, out var last))
         {
-            // A retransmission: answer with the last response again, if there is one yet.
+            // A retransmission: repeat the last response, if there is one yet.
             if (last is not null) _ = request.Channel!.SendAsync(request.RemoteSIPEndPoint!.EndPoint, "", last);
             return;
         }
@@ -540,8 +513,8 @@ public class SIPTransport : IDisposable
     }
 
     /// <summary>
-    /// Sends a response back the way the request came. A final response to an INVITE is repeated
-    /// over UDP until its ACK arrives; the task gives that ACK, or null when none came.
+    /// Sends a response back the way its request came. A final response to an INVITE is repeated
+    /// over UDP until the ACK arrives; the task gives that ACK, or null when none came.
     /// </summary>
     internal Task<SIPRequest?> SendResponse(SIPRequest request, SIPResponse response)
     {
@@ -554,12 +527,13 @@ public class SIPTransport : IDisposable
             return Task.FromResult<SIPRequest?>(null);
 
         var wait = new TaskCompletionSource<SIPRequest?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _ackWaits[request.Header.CallId + "|" + request.Header.CSeq] = wait;
-        _ = RepeatUntilAckAsync(wait, request.Channel!.Protocol == SIPProtocolsEnum.udp ? send : null);
+        var ackKey = request.Header.CallId + "|" + request.Header.CSeq;
+        _ackWaits[ackKey] = wait;
+        _ = RepeatUntilAckAsync(wait, request.Channel!.Protocol == SIPProtocolsEnum.udp ? send : null, ackKey);
         return wait.Task;
     }
 
-    private static async Task RepeatUntilAckAsync(TaskCompletionSource<SIPRequest?> wait, Func<Task>? send)
+    private async Task RepeatUntilAckAsync(TaskCompletionSource<SIPRequest?> wait, Func<Task>? send, string ackKey)
     {
         var clock = Stopwatch.StartNew();
         for (var interval = T1; clock.ElapsedMilliseconds < TimerB; interval = Math.Min(interval * 2, T2))
@@ -568,6 +542,7 @@ public class SIPTransport : IDisposable
             if (send is not null) await send();
         }
 
+        _ackWaits.TryRemove(ackKey, out _);
         wait.TrySetResult(null);
     }
 }

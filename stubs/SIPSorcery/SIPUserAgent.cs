@@ -3,39 +3,39 @@
 // SIP INFO with application/dtmf-relay for DTMF both ways.
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using SIPSorcery.Net;
-using SIPSorcery.SIP;
 
 namespace SIPSorcery.SIP.App;
 
 public class SIPUserAgent
 {
-    private const int DtmfDurationMs = 160;
-
     private readonly SIPTransport _transport;
-    private readonly SIPEndPoint? _outboundProxy;
     private readonly bool _raiseEventsAsync;
     private readonly object _sync = new();
     private readonly List<SIPServerUserAgent> _ringing = new();
+    private readonly SemaphoreSlim _requestLock = new(1, 1);
     private SIPDialogue? _dialogue;
     private RTPSession? _media;
-    private SIPClientTransaction? _inviteTransaction;
+    private SIPRequest? _invite;
+    private SIPHop? _inviteHop;
+    private bool _gotProvisional;
     private bool _cancelRequested;
     private bool _cancelSent;
     private string? _password;
 
-    /// <param name="outboundProxy">Where every request goes, or null for the host of each request's URI.</param>
-    /// <param name="raiseEventsAsync">Raise events on the thread pool, so a slow handler does not hold up the SIP receive loop.</param>
+    /// <param name="outboundProxy">Must be null: the stand-in sends each request to the host of its URI.</param>
+    /// <param name="raiseEventsAsync">Raise events on the thread pool, so a slow handler does not hold up the receive loop.</param>
     public SIPUserAgent(SIPTransport transport, SIPEndPoint? outboundProxy, bool raiseEventsAsync = false)
     {
+        if (outboundProxy is not null) throw new NotSupportedException("The SIPSorcery stand-in has no outbound proxy.");
         _transport = transport;
-        _outboundProxy = outboundProxy;
         _raiseEventsAsync = raiseEventsAsync;
         transport.RequestReceived = OnRequest;
     }
 
     /// <summary>An outgoing call has been sent and has no final answer yet.</summary>
-    public bool IsCalling => _inviteTransaction is not null;
+    public bool IsCalling => _invite is not null;
 
     /// <summary>An incoming call is ringing here: accepted, not yet answered or rejected.</summary>
     public bool IsRinging
@@ -64,12 +64,12 @@ public class SIPUserAgent
     {
         _password = password;
         _media = mediaSession;
-        _cancelRequested = _cancelSent = false;
+        _gotProvisional = _cancelRequested = _cancelSent = false;
         var uri = SIPURI.ParseSIPURI(dst);
         SIPHop hop;
         try
         {
-            hop = await _transport.ResolveAsync(uri, _outboundProxy);
+            hop = await _transport.ResolveAsync(uri);
         }
         catch (Exception ex)
         {
@@ -77,111 +77,103 @@ public class SIPUserAgent
         }
 
         var callId = Guid.NewGuid().ToString("N");
-        var from = $"<sip:{username}@{uri.Host}>;tag={SIPTransport.NewTag()}";
+        var localTag = SIPTransport.NewTag();
+        var from = $"<sip:{username}@{uri.Host}>;tag={localTag}";
         var offer = mediaSession?.CreateOffer(hop.LocalAddress) ?? "";
-        (string Name, string Value)? authorization = null;
-        for (var cseq = 1; ; cseq++)
+        var cseq = 0;
+        _inviteHop = hop;
+        var (response, transaction) = await _transport.SendAuthenticatedAsync(hop, authorization =>
         {
-            var invite = SIPTransport.NewRequest("INVITE", uri, hop, from, $"<{uri}>", callId, cseq);
+            var invite = SIPTransport.NewRequest("INVITE", uri, hop, from, $"<{uri}>", callId, ++cseq);
             invite.Header.Add("Contact", hop.Contact(username));
             if (authorization is { } auth) invite.Header.Add(auth.Name, auth.Value);
             invite.Header.Add("Content-Type", "application/sdp");
             invite.Body = offer;
+            _gotProvisional = false;
+            return _invite = invite;
+        }, username, password, OnInviteProvisional, () => !_cancelRequested);
 
-            var transaction = _transport.SendRequest(invite, hop, OnInviteProvisional);
-            _inviteTransaction = transaction;
-            var response = await transaction.Final.Task;
-            if (authorization is null && !_cancelRequested && Authorize(response, invite, username, password) is { } next)
-            {
-                authorization = next;
-                continue;
-            }
+        if (response is null) return Failed(transaction.Error ?? "No answer.", null);
+        if (response.StatusCode >= 300) return Failed(response.ReasonPhrase, response);
 
-            _inviteTransaction = null;
-            if (response is null) return Failed(transaction.Error ?? "No answer.", null);
-            if (response.StatusCode >= 300) return Failed(response.ReasonPhrase, response);
+        var dialogue = new SIPDialogue
+        {
+            CallId = callId,
+            LocalTag = localTag,
+            RemoteTag = response.Header.ToTag ?? "",
+            LocalField = from,
+            RemoteField = response.Header.Get("To")!,
+            RemoteTarget = ContactUri(response.Header) ?? uri,
+            RouteSet = RecordRoutes(response.Header).Reverse().ToList(),
+            CSeq = cseq,
+            User = username,
+            LocalAddress = hop.LocalAddress,
+        };
+        var ackHop = await NextHopAsync(dialogue);
+        var ack = NewInDialogRequest("ACK", dialogue, ackHop, cseq);
+        foreach (var name in new[] { "Authorization", "Proxy-Authorization" })
+            if (transaction.Request.Header.Get(name) is { } credentials) ack.Header.Add(name, credentials);
+        transaction.Ack = Encoding.UTF8.GetBytes(ack.ToString());
+        await _transport.SendRawAsync(ackHop, transaction.Ack);
+        _invite = null;
+        mediaSession?.SetRemoteDescription(response.Body);
 
-            var dialogue = new SIPDialogue
-            {
-                CallId = callId,
-                LocalTag = SIPFromHeader.Parse(from).FromTag!,
-                RemoteTag = response.Header.ToTag ?? "",
-                LocalField = from,
-                RemoteField = response.Header.Get("To")!,
-                RemoteTarget = ContactUri(response.Header) ?? uri,
-                RouteSet = RecordRoutes(response.Header).Reverse().ToList(),
-                CSeq = cseq,
-                User = username,
-                LocalAddress = hop.LocalAddress,
-            };
-            var ackHop = await NextHopAsync(dialogue);
-            var ack = NewInDialogRequest("ACK", dialogue, ackHop, cseq);
-            if (authorization is { } ackAuth) ack.Header.Add(ackAuth.Name, ackAuth.Value);
-            transaction.Ack = Encoding.UTF8.GetBytes(ack.ToString());
-            await _transport.SendRawAsync(ackHop, transaction.Ack);
-            mediaSession?.SetRemoteDescription(response.Body);
-
-            if (_cancelRequested)
-            {
-                // Answered while being cancelled: end it at once.
-                _ = SendInDialogAsync(dialogue, "BYE");
-                return false;
-            }
-
-            _dialogue = dialogue;
-            return true;
+        if (_cancelRequested)
+        {
+            // Answered while being cancelled: end it at once.
+            _ = SendInDialogAsync(dialogue, "BYE");
+            return false;
         }
+
+        _dialogue = dialogue;
+        return true;
     }
 
     private bool Failed(string error, SIPResponse? response)
     {
-        _inviteTransaction = null;
+        _invite = null;
         Raise(() => ClientCallFailed?.Invoke(this, error, response));
         return false;
     }
 
     private void OnInviteProvisional(SIPResponse response)
     {
+        _gotProvisional = true;
         if (response.StatusCode == 100)
             Raise(() => ClientCallTrying?.Invoke(this, response));
         else if (response.StatusCode is 180 or 183)
             Raise(() => ClientCallRinging?.Invoke(this, response));
-
-        if (_cancelRequested && _inviteTransaction is { } transaction)
-            SendCancel(transaction);
+        if (_cancelRequested) SendCancel();
     }
 
     /// <summary>
-    /// Ends a call that is not yet established: an outgoing one with CANCEL (sent once a
-    /// provisional response has come, RFC 3261 9.1), a ringing incoming one with 603 Decline.
+    /// Ends a call not yet established: an outgoing one with CANCEL (sent once a provisional
+    /// response has come, RFC 3261 9.1), a ringing incoming one with 603 Decline.
     /// </summary>
     public void Cancel()
     {
-        if (_inviteTransaction is { } transaction)
+        if (_invite is not null)
         {
             _cancelRequested = true;
-            if (transaction.GotProvisional) SendCancel(transaction);
+            if (_gotProvisional) SendCancel();
             return;
         }
 
         List<SIPServerUserAgent> ringing;
         lock (_sync) ringing = _ringing.ToList();
-        foreach (var uas in ringing)
-            uas.Reject(SIPResponseStatusCodesEnum.Decline, "Decline");
+        ringing.ForEach(uas => uas.Reject(SIPResponseStatusCodesEnum.Decline, "Decline"));
     }
 
-    private void SendCancel(SIPClientTransaction transaction)
+    private void SendCancel()
     {
         lock (_sync)
         {
-            if (_cancelSent) return;
+            if (_cancelSent || _invite is not { } invite) return;
             _cancelSent = true;
+            var cancel = SIPTransport.NewRequest("CANCEL", invite.URI, _inviteHop!, invite.Header.Get("From")!, invite.Header.Get("To")!, invite.Header.CallId, invite.Header.CSeq);
+            cancel.Header.Set("Via", invite.Header.Get("Via")!);
+            _transport.SendRequest(cancel, _inviteHop!);
         }
-
-        var invite = transaction.Request;
-        var cancel = SIPTransport.NewRequest("CANCEL", invite.URI, transaction.Hop, invite.Header.Get("From")!, invite.Header.Get("To")!, invite.Header.CallId, invite.Header.CSeq);
-        cancel.Header.Set("Via", invite.Header.Get("Via")!);
-        _transport.SendRequest(cancel, transaction.Hop);
     }
 
     public void Hangup()
@@ -190,7 +182,7 @@ public class SIPUserAgent
             _ = SendInDialogAsync(dialogue, "BYE");
     }
 
-    /// <summary>Sends 100 Trying and 180 Ringing; the returned agent answers or rejects the call.</summary>
+    /// <summary>Sends 100 Trying and 180 Ringing; the agent returned answers or rejects the call.</summary>
     public SIPServerUserAgent AcceptCall(SIPRequest inviteRequest)
     {
         var uas = new SIPServerUserAgent(this, _transport, inviteRequest);
@@ -215,7 +207,7 @@ public class SIPUserAgent
         var localAddress = SIPChannel.LocalAddress(invite.LocalHostPort, invite.RemoteSIPEndPoint!.EndPoint.Address);
         var ok = uas.Response(200, "OK");
         ok.Header.Add("Content-Type", "application/sdp");
-        ok.Body = (invite.Body.Length > 0 ? mediaSession?.CreateAnswer(invite.Body, localAddress) : mediaSession?.CreateOffer(localAddress)) ?? "";
+        ok.Body = mediaSession?.CreateAnswer(invite.Body, localAddress) ?? "";
         var dialogue = new SIPDialogue
         {
             CallId = invite.Header.CallId,
@@ -230,16 +222,10 @@ public class SIPUserAgent
         };
 
         _dialogue = dialogue;
-        var ack = await _transport.SendResponse(invite, ok);
-        if (ack is null || _dialogue != dialogue)
-        {
-            if (Interlocked.CompareExchange(ref _dialogue, null, dialogue) == dialogue)
-                _ = SendInDialogAsync(dialogue, "BYE");
-            return false;
-        }
-
-        if (invite.Body.Length == 0) mediaSession?.SetRemoteDescription(ack.Body);
-        return true;
+        if (await _transport.SendResponse(invite, ok) is not null && _dialogue == dialogue) return true;
+        if (Interlocked.CompareExchange(ref _dialogue, null, dialogue) == dialogue)
+            _ = SendInDialogAsync(dialogue, "BYE");
+        return false;
     }
 
     public void PutOnHold() => _ = ReinviteAsync("sendonly");
@@ -254,18 +240,11 @@ public class SIPUserAgent
             media.SetRemoteDescription(response.Body);
     }
 
-    /// <summary>Sends a DTMF event (0-9, 10 for *, 11 for #, 12-15 for A-D) as SIP INFO.</summary>
+    /// <summary>Sends a DTMF event (0-9, 10 for *, 11 for #, 12-15 for A-D) in SIP INFO.</summary>
     public async Task SendDtmf(byte tone)
     {
-        if (_dialogue is not { } dialogue) return;
-        var signal = tone switch
-        {
-            < 10 => tone.ToString(),
-            10 => "*",
-            11 => "#",
-            _ => ((char)('A' + tone - 12)).ToString(),
-        };
-        await SendInDialogAsync(dialogue, "INFO", "application/dtmf-relay", $"Signal={signal}\r\nDuration={DtmfDurationMs}\r\n");
+        if (_dialogue is { } dialogue && tone < 16)
+            await SendInDialogAsync(dialogue, "INFO", "application/dtmf-relay", $"Signal={"0123456789*#ABCD"[tone]}\r\nDuration=160\r\n");
     }
 
     /// <summary>Sends REFER; true when the far end accepts it (2xx) within the timeout.</summary>
@@ -302,10 +281,6 @@ public class SIPUserAgent
 
                 break;
 
-            case "OPTIONS":
-                Respond(request, 200, "OK");
-                break;
-
             case "BYE" when inDialog:
                 Interlocked.CompareExchange(ref _dialogue, null, dialogue);
                 Respond(request, 200, "OK");
@@ -317,18 +292,18 @@ public class SIPUserAgent
                 var ok = SIPTransport.NewResponse(request, 200, "OK", null);
                 ok.Header.Add("Contact", SIPHop.ContactValue(request.Channel!.Protocol, dialogue!.User, request.LocalHostPort));
                 ok.Header.Add("Content-Type", "application/sdp");
-                ok.Body = (request.Body.Length > 0 ? _media?.CreateAnswer(request.Body, dialogue.LocalAddress) : _media?.CreateOffer(dialogue.LocalAddress)) ?? "";
+                ok.Body = _media?.CreateAnswer(request.Body, dialogue.LocalAddress) ?? "";
                 _transport.SendResponse(request, ok);
                 break;
 
             case "INFO" when inDialog:
                 Respond(request, 200, "OK");
-                var fields = request.Body.Split('\n').Select(l => l.Split('=')).Where(p => p.Length == 2)
-                    .ToDictionary(p => p[0].Trim().ToLowerInvariant(), p => p[1].Trim());
-                if (fields.TryGetValue("signal", out var signal) && signal.Length == 1 && "0123456789*#ABCD".IndexOf(char.ToUpperInvariant(signal[0])) is var tone and >= 0)
+                var signal = Regex.Match(request.Body, @"Signal\s*=\s*([0-9*#A-D])", RegexOptions.IgnoreCase);
+                var duration = Regex.Match(request.Body, @"Duration\s*=\s*(\d+)", RegexOptions.IgnoreCase);
+                if (signal.Success)
                 {
-                    var duration = fields.TryGetValue("duration", out var d) && int.TryParse(d, out var ms) ? ms : DtmfDurationMs;
-                    Raise(() => OnDtmfTone?.Invoke((byte)tone, duration));
+                    var tone = (byte)"0123456789*#ABCD".IndexOf(char.ToUpperInvariant(signal.Groups[1].Value[0]));
+                    Raise(() => OnDtmfTone?.Invoke(tone, duration.Success ? int.Parse(duration.Groups[1].Value) : 160));
                 }
 
                 break;
@@ -338,10 +313,7 @@ public class SIPUserAgent
                 break;
 
             default:
-                if (request.Header.ToTag is not null)
-                    Respond(request, 481, "Call Leg/Transaction Does Not Exist");
-                else
-                    Respond(request, 501, "Not Implemented");
+                Respond(request, request.Header.ToTag is null ? 501 : 481, request.Header.ToTag is null ? "Not Implemented" : "Call Leg/Transaction Does Not Exist");
                 break;
         }
     }
@@ -350,7 +322,7 @@ public class SIPUserAgent
         _transport.SendResponse(request, SIPTransport.NewResponse(request, code, reason, code == 200 ? SIPTransport.NewTag() : null));
 
     private Task<SIPHop> NextHopAsync(SIPDialogue dialogue) =>
-        _transport.ResolveAsync(dialogue.RouteSet.Count > 0 ? SIPFromHeader.Parse(dialogue.RouteSet[0]).FromURI : dialogue.RemoteTarget, _outboundProxy);
+        _transport.ResolveAsync(dialogue.RouteSet.Count > 0 ? SIPFromHeader.Parse(dialogue.RouteSet[0]).FromURI : dialogue.RemoteTarget);
 
     private static SIPRequest NewInDialogRequest(string method, SIPDialogue dialogue, SIPHop hop, int cseq)
     {
@@ -360,62 +332,45 @@ public class SIPUserAgent
         return request;
     }
 
-    /// <summary>Sends a request in the call, answering one challenge; an answered re-INVITE is ACKed.</summary>
+    /// <summary>
+    /// Sends a request in the call (answering one challenge); an answered re-INVITE is ACKed. The
+    /// requests go one after another, a re-INVITE's ACK before the next (RFC 3261 14.1); BYE waits for none.
+    /// </summary>
     private async Task<SIPResponse?> SendInDialogAsync(SIPDialogue dialogue, string method, string? contentType = null, string body = "",
         params (string Name, string Value)[] headers)
     {
+        if (method != "BYE") await _requestLock.WaitAsync();
         try
         {
             var hop = await NextHopAsync(dialogue);
-            (string Name, string Value)? authorization = null;
-            while (true)
+            var (response, transaction) = await _transport.SendAuthenticatedAsync(hop, authorization =>
             {
                 var request = NewInDialogRequest(method, dialogue, hop, Interlocked.Increment(ref dialogue.CSeq));
                 if (method is "INVITE" or "REFER") request.Header.Add("Contact", hop.Contact(dialogue.User));
                 foreach (var (name, value) in headers)
                     request.Header.Add(name, value);
                 if (authorization is { } auth) request.Header.Add(auth.Name, auth.Value);
-                if (contentType is not null)
-                {
-                    request.Header.Add("Content-Type", contentType);
-                    request.Body = body;
-                }
+                if (contentType is not null) request.Header.Add("Content-Type", contentType);
+                request.Body = body;
+                return request;
+            }, dialogue.User, _password);
 
-                var transaction = _transport.SendRequest(request, hop);
-                var response = await transaction.Final.Task;
-                if (authorization is null && _password is not null && Authorize(response, request, dialogue.User, _password) is { } next)
-                {
-                    authorization = next;
-                    continue;
-                }
-
-                if (method == "INVITE" && response is { StatusCode: >= 200 and < 300 })
-                {
-                    transaction.Ack = Encoding.UTF8.GetBytes(NewInDialogRequest("ACK", dialogue, hop, request.Header.CSeq).ToString());
-                    await _transport.SendRawAsync(hop, transaction.Ack);
-                }
-
-                return response;
+            if (method == "INVITE" && response is { StatusCode: >= 200 and < 300 })
+            {
+                transaction.Ack = Encoding.UTF8.GetBytes(NewInDialogRequest("ACK", dialogue, hop, transaction.Request.Header.CSeq).ToString());
+                await _transport.SendRawAsync(hop, transaction.Ack);
             }
+
+            return response;
         }
         catch
         {
             return null;
         }
-    }
-
-    /// <summary>The Authorization or Proxy-Authorization answering a 401/407, or null for any other response.</summary>
-    private static (string Name, string Value)? Authorize(SIPResponse? response, SIPRequest request, string user, string password)
-    {
-        var challenge = response?.StatusCode switch
+        finally
         {
-            401 => response.Header.Get("WWW-Authenticate"),
-            407 => response.Header.Get("Proxy-Authenticate"),
-            _ => null,
-        };
-        if (challenge is null) return null;
-        return (response!.StatusCode == 407 ? "Proxy-Authorization" : "Authorization",
-            SIPDigest.Authorize(challenge, request.Method, request.URI.ToString(), user, password));
+            if (method != "BYE") _requestLock.Release();
+        }
     }
 
     private static SIPURI? ContactUri(SIPHeader header) =>

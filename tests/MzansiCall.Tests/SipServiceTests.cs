@@ -46,11 +46,11 @@ public sealed class SipServiceTests : IDisposable
 
         Assert.True(await _sip.RegisterAsync(Account(sipp)));
         Assert.True(_sip.IsRegistered);
-        Assert.True(await sipp.SawAsync("Authorization: Digest username=\"1001\""));
+        await sipp.SawAsync("Authorization: Digest username=\"1001\"");
 
         await _sip.DisconnectAsync(sendUnregister: true);
         Assert.False(_sip.IsRegistered);
-        Assert.True(await sipp.SawAsync("Expires: 0"));
+        await sipp.SawAsync("Expires: 0");
     }
 
     [Fact]
@@ -71,23 +71,23 @@ public sealed class SipServiceTests : IDisposable
 
         Assert.True(await _sip.MakeCallAsync("2000"), string.Join("\n", _messages));
         Assert.True(_sip.IsCallActive);
-        Assert.True(await sipp.SawAsync("Authorization: Digest", times: 2));
+        await sipp.SawAsync("Authorization: Digest", times: 2);
 
         Assert.True(await _sip.ToggleHoldAsync());
-        Assert.True(await sipp.SawAsync("a=sendonly"));
+        await sipp.SawAsync("a=sendonly");
         Assert.False(await _sip.ToggleHoldAsync());
-        Assert.True(await sipp.SawAsync("a=sendrecv", times: 3));
+        await sipp.SawAsync("a=sendrecv", times: 3);
 
         await _sip.SendDtmfAsync('5');
-        Assert.True(await sipp.SawAsync("Signal=5"));
+        await sipp.SawAsync("Signal=5");
 
         Assert.True(await _sip.BlindTransferAsync("3000"));
-        Assert.True(await sipp.SawAsync("Refer-To: <sip:3000@127.0.0.1:"));
+        await sipp.SawAsync("Refer-To: <sip:3000@127.0.0.1:");
 
         await _sip.HangupAsync();
         Assert.False(_sip.IsCallActive);
-        Assert.True(await sipp.SawAsync("BYE sip:sipp@127.0.0.1"));
-        Assert.True(await sipp.SawAsync(" BYE\n", times: 2));
+        await sipp.SawAsync("BYE sip:sipp@127.0.0.1");
+        await sipp.SawAsync(" BYE\n", times: 2);
     }
 
     [Fact]
@@ -100,10 +100,10 @@ public sealed class SipServiceTests : IDisposable
         Assert.True(await _sip.AnswerIncomingAsync());
         Assert.True(_sip.IsCallActive);
 
-        Assert.True(await sipp.SawAsync("SIP/2.0 486 Busy"));
+        await sipp.SawAsync("SIP/2.0 486 Busy");
         Assert.True(await Within(_ended.Task));
         Assert.False(_sip.IsCallActive);
-        Assert.True(await sipp.SawAsync("CSeq: 2 BYE", times: 2));
+        await sipp.SawAsync("CSeq: 2 BYE", times: 2);
     }
 
     [Fact]
@@ -115,7 +115,7 @@ public sealed class SipServiceTests : IDisposable
         await Within(_incoming.Task);
         await _sip.RejectIncomingAsync();
 
-        Assert.True(await sipp.SawAsync("SIP/2.0 486 Busy"));
+        await sipp.SawAsync("SIP/2.0 486 Busy");
         Assert.False(_sip.HasIncomingCall);
         Assert.False(_sip.IsCallActive);
     }
@@ -125,14 +125,12 @@ public sealed class SipServiceTests : IDisposable
     {
         private readonly Process _process;
         private readonly string _log = Path.Combine(Path.GetTempPath(), $"sipp-{Guid.NewGuid():N}.log");
+        private readonly List<string?> _errors = new();
 
         public Sipp(string scenario, string transport = "UDP")
         {
             Transport = transport;
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
 
             var start = new ProcessStartInfo("sipp")
             {
@@ -153,7 +151,7 @@ public sealed class SipServiceTests : IDisposable
 
             _process = Process.Start(start)!;
             _process.OutputDataReceived += (_, _) => { };
-            _process.ErrorDataReceived += (_, _) => { };
+            _process.ErrorDataReceived += (_, e) => { lock (_errors) _errors.Add(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             WaitUntilListening();
@@ -161,6 +159,27 @@ public sealed class SipServiceTests : IDisposable
 
         public int Port { get; }
         public string Transport { get; }
+
+        /// <summary>A port free for UDP and TCP, below the range the system hands out to port 0.</summary>
+        private static int FreePort()
+        {
+            var random = new Random();
+            while (true)
+            {
+                var port = random.Next(20000, 30000);
+                try
+                {
+                    new UdpClient(new IPEndPoint(IPAddress.Loopback, port)).Close();
+                    var listener = new TcpListener(IPAddress.Loopback, port);
+                    listener.Start();
+                    listener.Stop();
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+            }
+        }
 
         private static string ScenarioFolder()
         {
@@ -190,18 +209,19 @@ public sealed class SipServiceTests : IDisposable
                 }
             }
 
-            throw new InvalidOperationException("sipp did not start listening on port " + Port);
+            Thread.Sleep(200);
+            lock (_errors) throw new InvalidOperationException($"sipp did not start listening on port {Port}: {string.Join("\n", _errors)}");
         }
 
         /// <summary>Waits until sipp's message log holds the text the given number of times.</summary>
-        public async Task<bool> SawAsync(string text, int times = 1)
+        public async Task SawAsync(string text, int times = 1)
         {
             for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000; await Task.Delay(100))
             {
-                if (File.Exists(_log) && Count(Read(), text) >= times) return true;
+                if (File.Exists(_log) && Count(Read(), text) >= times) return;
             }
 
-            return false;
+            throw new Xunit.Sdk.XunitException($"sipp's messages do not hold \"{text}\" {times} time(s); log {_log}");
         }
 
         private string Read()
