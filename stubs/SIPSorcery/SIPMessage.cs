@@ -17,10 +17,12 @@ public enum SIPResponseStatusCodesEnum
 
 public sealed class SIPURI
 {
-    public string Scheme { get; private set; } = "sip";
+    private static readonly Regex Syntax = new(@"^(sips?):(?:([^:@]*)(?::[^@]*)?@)?(\[[^\]]+\]|[^:;?]+)(?::(\d+))?([^?]*)", RegexOptions.IgnoreCase);
+
     public string User { get; private set; } = "";
-    public string Host { get; private set; } = "";
-    public int Port { get; private set; }
+    internal string Scheme { get; private set; } = "sip";
+    internal string Host { get; private set; } = "";
+    internal int Port { get; private set; }
     internal string Parameters { get; private set; } = "";
 
     internal SIPProtocolsEnum Protocol => Scheme == "sips"
@@ -29,49 +31,27 @@ public sealed class SIPURI
 
     public static SIPURI ParseSIPURI(string uri)
     {
-        var s = uri.Trim();
-        var colon = s.IndexOf(':');
-        var scheme = colon > 0 ? s[..colon].ToLowerInvariant() : "";
-        if (scheme is not ("sip" or "sips"))
-            throw new FormatException("Not a SIP URI: " + uri);
-
-        var rest = s[(colon + 1)..];
-        var q = rest.IndexOf('?');
-        if (q >= 0) rest = rest[..q];
-        var at = rest.LastIndexOf('@');
-        var user = at >= 0 ? rest[..at] : "";
-        if (user.IndexOf(':') is var pw and >= 0) user = user[..pw];
-        rest = rest[(at + 1)..];
-        var semi = rest.IndexOf(';');
-        var parameters = semi >= 0 ? rest[semi..] : "";
-        var hostPort = semi >= 0 ? rest[..semi] : rest;
-        var portColon = hostPort.LastIndexOf(':');
-        var port = 0;
-        if (portColon > hostPort.LastIndexOf(']') && !int.TryParse(hostPort[(portColon + 1)..], out port))
-            throw new FormatException("Bad port in SIP URI: " + uri);
-        var host = portColon > hostPort.LastIndexOf(']') ? hostPort[..portColon] : hostPort;
-        if (host.Length == 0)
-            throw new FormatException("No host in SIP URI: " + uri);
-
-        return new SIPURI { Scheme = scheme, User = user, Host = host, Port = port, Parameters = parameters };
+        var m = Syntax.Match(uri.Trim());
+        if (!m.Success) throw new FormatException("Not a SIP URI: " + uri);
+        return new SIPURI
+        {
+            Scheme = m.Groups[1].Value.ToLowerInvariant(),
+            User = m.Groups[2].Value,
+            Host = m.Groups[3].Value,
+            Port = m.Groups[4].Success ? int.Parse(m.Groups[4].Value) : 0,
+            Parameters = m.Groups[5].Value,
+        };
     }
 
     public override string ToString() =>
         $"{Scheme}:{(User.Length > 0 ? User + "@" : "")}{Host}{(Port > 0 ? ":" + Port : "")}{Parameters}";
 }
 
-public sealed class SIPEndPoint
+public sealed class SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint endPoint)
 {
-    public SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint endPoint)
-    {
-        Protocol = protocol;
-        EndPoint = endPoint;
-    }
+    internal IPEndPoint EndPoint { get; } = endPoint;
 
-    public SIPProtocolsEnum Protocol { get; }
-    public IPEndPoint EndPoint { get; }
-
-    public override string ToString() => $"{Protocol}:{EndPoint}";
+    public override string ToString() => $"{protocol}:{EndPoint}";
 }
 
 /// <summary>A From or To header value: display name, URI and tag.</summary>
@@ -192,43 +172,27 @@ public sealed class SIPHeader
     }
 }
 
-public sealed class SIPRequest
+public sealed class SIPRequest(string method, SIPURI uri, SIPHeader header, string body)
 {
-    internal SIPRequest(string method, SIPURI uri, SIPHeader header, string body)
-    {
-        Method = method;
-        URI = uri;
-        Header = header;
-        Body = body;
-    }
-
-    internal string Method { get; }
-    internal SIPURI URI { get; }
-    public SIPHeader Header { get; }
-    internal string Body { get; set; }
+    internal string Method { get; } = method;
+    internal SIPURI URI { get; } = uri;
+    public SIPHeader Header { get; } = header;
+    internal string Body { get; set; } = body;
     public SIPEndPoint? RemoteSIPEndPoint { get; internal set; }
 
-    /// <summary>The channel it came in on and the local host:port it reached there.</summary>
+    /// <summary>The channel it came in on, and this side's host:port there.</summary>
     internal SIPChannel? Channel { get; set; }
     internal string LocalHostPort { get; set; } = "";
 
     public override string ToString() => SIPHeader.ToWire($"{Method} {URI} SIP/2.0", Header, Body);
 }
 
-public sealed class SIPResponse
+public sealed class SIPResponse(int statusCode, string reasonPhrase, SIPHeader header, string body)
 {
-    internal SIPResponse(int statusCode, string reasonPhrase, SIPHeader header, string body)
-    {
-        StatusCode = statusCode;
-        ReasonPhrase = reasonPhrase;
-        Header = header;
-        Body = body;
-    }
-
-    public int StatusCode { get; }
-    public string ReasonPhrase { get; }
-    internal SIPHeader Header { get; }
-    internal string Body { get; set; }
+    public int StatusCode { get; } = statusCode;
+    public string ReasonPhrase { get; } = reasonPhrase;
+    internal SIPHeader Header { get; } = header;
+    internal string Body { get; set; } = body;
 
     public override string ToString() => SIPHeader.ToWire($"SIP/2.0 {StatusCode} {ReasonPhrase}", Header, Body);
 }

@@ -18,7 +18,7 @@ public abstract class SIPChannel : IDisposable
 
     internal SIPProtocolsEnum Protocol { get; }
 
-    /// <summary>Raised with the far end, this side's host:port towards it, and the message.</summary>
+    /// <summary>The far end, this side's host:port towards it, and the message.</summary>
     internal Action<SIPChannel, IPEndPoint, string, string>? Received;
 
     /// <summary>Sends to the far end; host is the name the URI gave, which TLS and WSS need.</summary>
@@ -88,26 +88,13 @@ public sealed class SIPUDPChannel : SIPChannel
     public override void Dispose() => _socket.Close();
 }
 
-/// <summary>
-/// SIP over TCP, or TLS through SslStream: a connection to each far end, opened from the given
-/// local end point when first needed; requests that come back over it are read like the rest.
-/// </summary>
-public sealed class SIPTCPChannel : SIPChannel
+/// <summary>SIP over TCP, or TLS through SslStream: a connection to each far end, opened when first needed.</summary>
+public sealed class SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol, bool reuseAddress, bool noDelay) : SIPChannel(protocol)
 {
-    private readonly IPEndPoint _localEndPoint;
-    private readonly bool _reuseAddress;
-    private readonly bool _noDelay;
     private readonly ConcurrentDictionary<string, Task<(Stream Stream, string HostPort)>> _connections = new();
 
     public SIPTCPChannel(IPEndPoint endPoint, bool reuseAddress) : this(endPoint, SIPProtocolsEnum.tcp, reuseAddress, false)
     {
-    }
-
-    public SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol, bool reuseAddress, bool noDelay) : base(protocol)
-    {
-        _localEndPoint = endPoint;
-        _reuseAddress = reuseAddress;
-        _noDelay = noDelay;
     }
 
     private Task<(Stream Stream, string HostPort)> ConnectionAsync(IPEndPoint remote, string host) =>
@@ -117,9 +104,9 @@ public sealed class SIPTCPChannel : SIPChannel
     {
         try
         {
-            var client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = _noDelay };
-            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, _reuseAddress);
-            client.Client.Bind(_localEndPoint);
+            var client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = noDelay };
+            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, reuseAddress);
+            client.Client.Bind(endPoint);
             await client.ConnectAsync(remote.Address, remote.Port);
             Stream stream = client.GetStream();
             if (Protocol == SIPProtocolsEnum.tls)
@@ -162,7 +149,7 @@ public sealed class SIPTCPChannel : SIPChannel
         stream.Dispose();
     }
 
-    /// <summary>Cuts one whole message, by its Content-Length, off the front of the stream (RFC 3261 18.3).</summary>
+    /// <summary>Cuts one whole message off the front of the stream (RFC 3261 18.3).</summary>
     private static string? TakeMessage(List<byte> pending)
     {
         while (pending.Count > 0 && pending[0] is (byte)'\r' or (byte)'\n')
@@ -371,7 +358,6 @@ public class SIPTransport : IDisposable
 
     internal Task SendRawAsync(SIPHop hop, byte[] data) => hop.Channel.SendAsync(hop.Remote, hop.Host, data);
 
-    /// <summary>Sends a request as a client transaction; provisional responses go to the callback.</summary>
     internal SIPClientTransaction SendRequest(SIPRequest request, SIPHop hop, Action<SIPResponse>? provisional = null)
     {
         var transaction = new SIPClientTransaction { Request = request, Hop = hop, Provisional = provisional };
@@ -412,23 +398,15 @@ public class SIPTransport : IDisposable
     {
         var data = Encoding.UTF8.GetBytes(transaction.Request.ToString());
         var invite = transaction.Request.Method == "INVITE";
-        var clock = Stopwatch.StartNew();
         try
         {
             await SendRawAsync(transaction.Hop, data);
-            for (var interval = T1; !transaction.Final.Task.IsCompleted; interval = Math.Min(interval * 2, T2))
-            {
-                // A ringing INVITE waits up to three minutes for its answer (Timer C).
-                if (clock.ElapsedMilliseconds > (invite && transaction.GotProvisional ? 180_000 : TimerB))
-                {
-                    transaction.Error = "No final response within the transaction timeout.";
-                    break;
-                }
-
-                if (await Task.WhenAny(transaction.Final.Task, Task.Delay(interval)) == transaction.Final.Task) break;
-                if (transaction.Hop.Channel.Protocol == SIPProtocolsEnum.udp && !(invite && transaction.GotProvisional))
-                    await SendRawAsync(transaction.Hop, data);
-            }
+            // A ringing INVITE is no longer repeated, and waits up to three minutes (Timer C).
+            var answered = await RepeatAsync(transaction.Final.Task,
+                transaction.Hop.Channel.Protocol != SIPProtocolsEnum.udp ? null
+                    : () => invite && transaction.GotProvisional ? Task.CompletedTask : SendRawAsync(transaction.Hop, data),
+                () => invite && transaction.GotProvisional ? 180_000 : TimerB);
+            if (!answered) transaction.Error = "No final response within the transaction timeout.";
         }
         catch (Exception ex)
         {
@@ -438,6 +416,19 @@ public class SIPTransport : IDisposable
         transaction.Final.TrySetResult(null);
         await Task.Delay(TimerB);
         _clientTransactions.TryRemove(key, out _);
+    }
+
+    /// <summary>Waits for done, resending at T1, 2T1, ... at most T2 apart; false on timeout.</summary>
+    private static async Task<bool> RepeatAsync(Task done, Func<Task>? resend, Func<int> timeoutMs)
+    {
+        var clock = Stopwatch.StartNew();
+        for (var interval = T1; clock.ElapsedMilliseconds < timeoutMs(); interval = Math.Min(interval * 2, T2))
+        {
+            if (await Task.WhenAny(done, Task.Delay(interval)) == done) return true;
+            if (resend is not null) await resend();
+        }
+
+        return false;
     }
 
     private void OnReceived(SIPChannel channel, IPEndPoint remote, string localHostPort, string text)
@@ -529,20 +520,11 @@ public class SIPTransport : IDisposable
         var wait = new TaskCompletionSource<SIPRequest?>(TaskCreationOptions.RunContinuationsAsynchronously);
         var ackKey = request.Header.CallId + "|" + request.Header.CSeq;
         _ackWaits[ackKey] = wait;
-        _ = RepeatUntilAckAsync(wait, request.Channel!.Protocol == SIPProtocolsEnum.udp ? send : null, ackKey);
-        return wait.Task;
-    }
-
-    private async Task RepeatUntilAckAsync(TaskCompletionSource<SIPRequest?> wait, Func<Task>? send, string ackKey)
-    {
-        var clock = Stopwatch.StartNew();
-        for (var interval = T1; clock.ElapsedMilliseconds < TimerB; interval = Math.Min(interval * 2, T2))
+        _ = RepeatAsync(wait.Task, request.Channel!.Protocol == SIPProtocolsEnum.udp ? send : null, () => TimerB).ContinueWith(_ =>
         {
-            if (await Task.WhenAny(wait.Task, Task.Delay(interval)) == wait.Task) return;
-            if (send is not null) await send();
-        }
-
-        _ackWaits.TryRemove(ackKey, out _);
-        wait.TrySetResult(null);
+            _ackWaits.TryRemove(ackKey, out var _);
+            wait.TrySetResult(null);
+        });
+        return wait.Task;
     }
 }

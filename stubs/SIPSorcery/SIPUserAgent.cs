@@ -34,10 +34,10 @@ public class SIPUserAgent
         transport.RequestReceived = OnRequest;
     }
 
-    /// <summary>An outgoing call has been sent and has no final answer yet.</summary>
+    /// <summary>An outgoing call has no final answer yet.</summary>
     public bool IsCalling => _invite is not null;
 
-    /// <summary>An incoming call is ringing here: accepted, not yet answered or rejected.</summary>
+    /// <summary>An incoming call is ringing: accepted, not yet answered or rejected.</summary>
     public bool IsRinging
     {
         get { lock (_sync) return _ringing.Count > 0; }
@@ -111,8 +111,6 @@ public class SIPUserAgent
         };
         var ackHop = await NextHopAsync(dialogue);
         var ack = NewInDialogRequest("ACK", dialogue, ackHop, cseq);
-        foreach (var name in new[] { "Authorization", "Proxy-Authorization" })
-            if (transaction.Request.Header.Get(name) is { } credentials) ack.Header.Add(name, credentials);
         transaction.Ack = Encoding.UTF8.GetBytes(ack.ToString());
         await _transport.SendRawAsync(ackHop, transaction.Ack);
         _invite = null;
@@ -182,7 +180,7 @@ public class SIPUserAgent
             _ = SendInDialogAsync(dialogue, "BYE");
     }
 
-    /// <summary>Sends 100 Trying and 180 Ringing; the agent returned answers or rejects the call.</summary>
+    /// <summary>Sends 100 Trying and 180 Ringing.</summary>
     public SIPServerUserAgent AcceptCall(SIPRequest inviteRequest)
     {
         var uas = new SIPServerUserAgent(this, _transport, inviteRequest);
@@ -380,7 +378,7 @@ public class SIPUserAgent
         header.GetAll("Record-Route").SelectMany(r => r.Split(',')).Select(r => r.Trim());
 }
 
-/// <summary>An incoming call that rings here until it is answered, rejected or cancelled.</summary>
+/// <summary>An incoming call, ringing until it is answered, rejected or cancelled.</summary>
 public class SIPServerUserAgent
 {
     private readonly SIPUserAgent _owner;
@@ -409,7 +407,7 @@ public class SIPServerUserAgent
         return response;
     }
 
-    /// <summary>Sends the final response given (such as 486 Busy Here), unless the call has ended.</summary>
+    /// <summary>Sends the final response given, unless the call has ended.</summary>
     public void Reject(SIPResponseStatusCodesEnum failureStatus, string reasonPhrase)
     {
         if (_owner.EndRinging(this))

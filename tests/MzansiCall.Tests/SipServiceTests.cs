@@ -123,41 +123,40 @@ public sealed class SipServiceTests : IDisposable
     /// <summary>sipp on 127.0.0.1 and a free port with a scenario of tests/sipp, killed at the end.</summary>
     private sealed class Sipp : IDisposable
     {
-        private readonly Process _process;
         private readonly string _log = Path.Combine(Path.GetTempPath(), $"sipp-{Guid.NewGuid():N}.log");
         private readonly List<string?> _errors = new();
+        private Process _process = null!;
 
+        /// <summary>Starts sipp; a port another process takes first is given up for a new one.</summary>
         public Sipp(string scenario, string transport = "UDP")
         {
             Transport = transport;
-            Port = FreePort();
+            for (var attempt = 1; ; attempt++)
+            {
+                Port = FreePort();
+                var start = new ProcessStartInfo("sipp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                foreach (var argument in new[]
+                {
+                    "-sf", Path.Combine(ScenarioFolder(), scenario), "-i", "127.0.0.1", "-p", Port.ToString(),
+                    "-t", transport == "TCP" ? "t1" : "u1", "-set", "user", "1001", "-set", "pass", "secret",
+                    "-nostdin", "-trace_msg", "-message_file", _log,
+                }.Concat(scenario == "ringer.xml" ? new[] { "-recv_timeout", "2000" } : Array.Empty<string>()))
+                {
+                    start.ArgumentList.Add(argument);
+                }
 
-            var start = new ProcessStartInfo("sipp")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Path.GetTempPath(),
-            };
-            foreach (var argument in new[]
-            {
-                "-sf", Path.Combine(ScenarioFolder(), scenario), "-i", "127.0.0.1", "-p", Port.ToString(),
-                "-t", transport == "TCP" ? "t1" : "u1", "-set", "user", "1001", "-set", "pass", "secret",
-                "-nostdin", "-trace_msg", "-message_file", _log,
-            }.Concat(scenario == "ringer.xml" ? new[] { "-recv_timeout", "2000" } : Array.Empty<string>()))
-            {
-                start.ArgumentList.Add(argument);
+                _process = Process.Start(start)!;
+                _process.OutputDataReceived += (_, _) => { };
+                _process.ErrorDataReceived += (_, e) => { lock (_errors) _errors.Add(e.Data); };
+                _process.BeginOutputReadLine();
+                _process.BeginErrorReadLine();
+                if (Listening()) return;
+                Stop();
+                if (attempt == 3) lock (_errors) throw new InvalidOperationException("sipp did not start: " + string.Join("\n", _errors));
             }
-
-            _process = Process.Start(start)!;
-            _process.OutputDataReceived += (_, _) => { };
-            _process.ErrorDataReceived += (_, e) => { lock (_errors) _errors.Add(e.Data); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-            WaitUntilListening();
         }
 
-        public int Port { get; }
+        public int Port { get; private set; }
         public string Transport { get; }
 
         /// <summary>A port free for UDP and TCP, below the range the system hands out to port 0.</summary>
@@ -192,7 +191,7 @@ public sealed class SipServiceTests : IDisposable
             throw new DirectoryNotFoundException("tests/sipp not found above " + AppContext.BaseDirectory);
         }
 
-        private void WaitUntilListening()
+        private bool Listening()
         {
             for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 5000 && !_process.HasExited; Thread.Sleep(50))
             {
@@ -205,12 +204,12 @@ public sealed class SipServiceTests : IDisposable
                 }
                 catch (SocketException)
                 {
-                    return;
+                    Thread.Sleep(100);
+                    return !_process.HasExited;
                 }
             }
 
-            Thread.Sleep(200);
-            lock (_errors) throw new InvalidOperationException($"sipp did not start listening on port {Port}: {string.Join("\n", _errors)}");
+            return false;
         }
 
         /// <summary>Waits until sipp's message log holds the text the given number of times.</summary>
@@ -238,7 +237,7 @@ public sealed class SipServiceTests : IDisposable
             return count;
         }
 
-        public void Dispose()
+        private void Stop()
         {
             try
             {
@@ -250,6 +249,11 @@ public sealed class SipServiceTests : IDisposable
             }
 
             _process.Dispose();
+        }
+
+        public void Dispose()
+        {
+            Stop();
             File.Delete(_log);
         }
     }
