@@ -202,9 +202,11 @@ namespace Guna.UI2.WinForms
     public class Guna2TabControl : TabControl
     {
         private TabMenuOrientation _orientation;
+        private Size _itemSize;
 
         public Guna2TabControl()
         {
+            _itemSize = base.ItemSize;
             DrawMode = TabDrawMode.OwnerDrawFixed;
             SizeMode = TabSizeMode.Fixed;
         }
@@ -222,6 +224,21 @@ namespace Guna.UI2.WinForms
                 _orientation = value;
                 Alignment = value == TabMenuOrientation.VerticalLeft ? TabAlignment.Left : TabAlignment.Top;
                 Multiline = value == TabMenuOrientation.VerticalLeft;
+                ItemSize = _itemSize;
+            }
+        }
+
+        /// <summary>
+        /// Width and height of one tab button as seen on screen; a left-side tab strip measures
+        /// its tabs the other way round.
+        /// </summary>
+        public new Size ItemSize
+        {
+            get => _itemSize;
+            set
+            {
+                _itemSize = value;
+                base.ItemSize = _orientation == TabMenuOrientation.VerticalLeft ? new Size(value.Height, value.Width) : value;
             }
         }
 
@@ -232,7 +249,7 @@ namespace Guna.UI2.WinForms
                 e.Graphics.FillRectangle(brush, e.Bounds);
             TextRenderer.DrawText(e.Graphics, TabPages[e.Index].Text, Font, e.Bounds,
                 state.ForeColor.IsEmpty ? SystemColors.ControlText : state.ForeColor,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             base.OnDrawItem(e);
         }
     }
