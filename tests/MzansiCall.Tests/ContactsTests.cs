@@ -35,19 +35,4 @@ public class ContactsTests : StorageTest
         Assert.Empty(list.Items);
         Assert.Equal("0825550000", Assert.Single(new ContactService().Load()).Number);
     }
-
-    [Fact]
-    public void Calling_a_contact_hands_its_number_on()
-    {
-        new ContactService().Save(new[] { new ContactEntry { Name = "Sipho", Number = "2002" } });
-        using var page = new ContactsPage();
-        page.Initialize(new AppSettings());
-        string? requested = null;
-        page.CallRequested += (_, number) => requested = number;
-
-        Ui.Field<ListBox>(page, "lstContacts").SelectedIndex = 0;
-        Ui.Click(page, "btnCall_Click");
-
-        Assert.Equal("2002", requested);
-    }
 }

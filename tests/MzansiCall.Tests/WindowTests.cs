@@ -51,5 +51,30 @@ public class WindowTests : StorageTest
         Ui.Click(main, "btnContacts_Click");
         Assert.True(Ui.Field<Control>(main, "pnlSidebar").Visible);
         Assert.IsType<ContactsPage>(Assert.Single(host.Controls.Cast<Control>()));
+
+        // What minimizing does; Xvfb has no window manager to minimize a window.
+        typeof(MainForm).GetMethod("MinimizeToTray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(main, new object[] { false });
+        Assert.False(main.Visible);
+        Assert.True(Ui.Field<NotifyIcon>(main, "notifyIcon").Visible);
+        Ui.Click(main, "trayOpen_Click");
+        Assert.True(main.Visible);
+        Ui.Click(main, "trayExit_Click");
+        Assert.True(main.IsDisposed);
+    }
+
+    [Fact]
+    public void Calling_a_contact_fills_the_dial_pad()
+    {
+        new ContactService().Save(new[] { new ContactEntry { Name = "Sipho", Number = "2002" } });
+        using var main = new MainForm();
+        Ui.Click(main, "btnContacts_Click");
+        var contacts = Ui.Field<ContactsPage>(main, "_contactsPage");
+
+        Ui.Field<ListBox>(contacts, "lstContacts").SelectedIndex = 0;
+        Ui.Click(contacts, "btnCall_Click");
+
+        Assert.IsType<PhonePage>(Assert.Single(Ui.Field<Panel>(main, "pnlPageHost").Controls.Cast<Control>()));
+        Assert.Equal("2002", Ui.Field<Label>(Ui.Field<PhonePage>(main, "_phonePage"), "lblNumber").Text);
     }
 }
