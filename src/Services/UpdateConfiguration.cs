@@ -5,9 +5,13 @@ namespace MzansiCall.Services;
 /// </summary>
 public static class UpdateConfiguration
 {
-    public const string UpdateBaseUrl = "https://solviria.co.za/solviria-softphone";
+    /// MZANSICALL_UPDATE_BASE_URL, when set, points the updates at another server (a local one in tests).
+    public static string UpdateBaseUrl =>
+        Environment.GetEnvironmentVariable("MZANSICALL_UPDATE_BASE_URL")?.TrimEnd('/') is { Length: > 0 } url
+            ? url
+            : "https://solviria.co.za/solviria-softphone";
 
-    public const string AllowedDownloadHost = "solviria.co.za";
+    public static string AllowedDownloadHost => new Uri(UpdateBaseUrl).Host;
 
     /// <summary>
     /// 40 attempts 500 ms apart give the target about 20 seconds to become writable.
@@ -17,7 +21,7 @@ public static class UpdateConfiguration
     public const int ReplaceRetryDelayMilliseconds = 500;
 
     public static string ManifestUrl =>
-        "https://solviria.co.za/solviria-softphone/api/version.php";
+        UpdateBaseUrl + "/api/version.php";
 
     /// Short timeout for the manifest request.
     public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(12);
