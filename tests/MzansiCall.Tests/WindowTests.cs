@@ -6,6 +6,9 @@ namespace MzansiCall.Tests;
 
 public class WindowTests : StorageTest
 {
+    // The main window checks for updates when shown: against this machine, where nothing answers.
+    public WindowTests() => Environment.SetEnvironmentVariable("MZANSICALL_UPDATE_BASE_URL", "http://127.0.0.1:9");
+
     [Fact]
     public void The_diagnostics_report_lists_each_validation_error_or_ok()
     {
