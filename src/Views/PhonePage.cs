@@ -346,12 +346,16 @@ public class PhonePage : UserControl
     private async Task FinalizeActiveCallAsync()
     {
         if (!_activeCallId.HasValue) return;
+        // The id is taken before the recording stops: END and CallEnded both finalise, and the
+        // second must find no tracked call while the first waits for the recording.
+        var callId = _activeCallId;
+        _activeCallId = null;
         // The recording is stopped before logging, so its path goes with the outcome.
         var recordingPath = await StopRecordingAsync();
         // Answered gives Completed, unanswered incoming gives Missed, unanswered outgoing gives
         // Failed.
         var status = _activeCallAnswered ? "Completed" : _activeDirection == "Incoming" ? "Missed" : "Failed";
-        _historyPage?.CompleteCall(_activeCallId, status, recordingPath);
+        _historyPage?.CompleteCall(callId, status, recordingPath);
         ClearActiveCall();
     }
 

@@ -6,7 +6,7 @@ namespace MzansiCall.Tests;
 public class CallHistoryTests : StorageTest
 {
     [Fact]
-    public void Calls_are_logged_with_totals_and_the_history_clears()
+    public void Calls_are_logged_with_totals_and_the_history_clears() => Ui.Run(() =>
     {
         using var page = new CallHistoryPage();
         var answered = page.BeginCall("Outgoing", "1001");
@@ -28,7 +28,7 @@ public class CallHistoryTests : StorageTest
 
         Assert.Empty(new CallHistoryService().Load());
         Assert.Equal("0", Ui.Field<Label>(page, "lblTotalValue").Text);
-    }
+    });
 
     [Fact]
     public void Duration_counts_connected_time_only()

@@ -8,7 +8,7 @@ namespace MzansiCall.Tests;
 public class ContactsTests : StorageTest
 {
     [Fact]
-    public void Contacts_are_saved_searched_and_deleted_through_the_page()
+    public void Contacts_are_saved_searched_and_deleted_through_the_page() => Ui.Run(() =>
     {
         using var page = new ContactsPage();
         page.Initialize(new AppSettings());
@@ -34,5 +34,5 @@ public class ContactsTests : StorageTest
 
         Assert.Empty(list.Items);
         Assert.Equal("0825550000", Assert.Single(new ContactService().Load()).Number);
-    }
+    });
 }

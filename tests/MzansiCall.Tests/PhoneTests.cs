@@ -19,7 +19,7 @@ public class PhoneTests : StorageTest
     }
 
     [Fact]
-    public void The_dial_pad_and_keyboard_build_the_number_and_calling_needs_registration()
+    public void The_dial_pad_and_keyboard_build_the_number_and_calling_needs_registration() => Ui.Run(() =>
     {
         var settings = new AppSettings();
         using var sip = new SipService();
@@ -42,10 +42,10 @@ public class PhoneTests : StorageTest
 
         Press(page, Keys.Escape);
         Assert.Equal("Enter number", number.Text);
-    }
+    });
 
     [Fact]
-    public void Do_not_disturb_toggles_and_is_saved()
+    public void Do_not_disturb_toggles_and_is_saved() => Ui.Run(() =>
     {
         var settings = new AppSettings();
         using var sip = new SipService();
@@ -56,5 +56,5 @@ public class PhoneTests : StorageTest
 
         Assert.True(new SettingsService().Load().Calls.DoNotDisturb);
         Assert.Equal("DND ON", Ui.Field<Control>(page, "btnDnd").Text);
-    }
+    });
 }

@@ -8,7 +8,7 @@ namespace MzansiCall.Tests;
 public class SettingsPageTests : StorageTest
 {
     [Fact]
-    public void Settings_are_saved_from_the_page_and_profiles_are_saved_loaded_and_deleted()
+    public void Settings_are_saved_from_the_page_and_profiles_are_saved_loaded_and_deleted() => Ui.Run(() =>
     {
         var settings = new AppSettings();
         using var page = new SettingsPage();
@@ -45,5 +45,5 @@ public class SettingsPageTests : StorageTest
         Ui.Click(page, "btnDeleteProfile_Click");
         Assert.Empty(new SipProfileService().Load());
         Assert.Empty(profiles.Items);
-    }
+    });
 }

@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 // Storage tests point the roaming AppData folder at a temporary folder of their own, and the SIP
 // tests share ports and processes, so the tests run one at a time.
@@ -23,6 +25,34 @@ public abstract class StorageTest
 
 public static class Ui
 {
+    private static readonly BlockingCollection<Action> Tests = new();
+
+    static Ui()
+    {
+        var thread = new Thread(() => { foreach (var test in Tests.GetConsumingEnumerable()) test(); }) { IsBackground = true, Name = "UI tests" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    /// <summary>
+    /// Runs a test that builds controls on the one thread that owns the Windows Forms
+    /// synchronization context: Mono posts every await's continuation to the thread that built
+    /// the first control.
+    /// </summary>
+    public static void Run(Action test)
+    {
+        ExceptionDispatchInfo? failure = null;
+        using var done = new ManualResetEventSlim();
+        Tests.Add(() =>
+        {
+            try { test(); }
+            catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        failure?.Throw();
+    }
+
     public static T Field<T>(object owner, string name)
         => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 

@@ -10,7 +10,7 @@ public class WindowTests : StorageTest
     public WindowTests() => Environment.SetEnvironmentVariable("MZANSICALL_UPDATE_BASE_URL", "http://127.0.0.1:9");
 
     [Fact]
-    public void The_diagnostics_report_lists_each_validation_error_or_ok()
+    public void The_diagnostics_report_lists_each_validation_error_or_ok() => Ui.Run(() =>
     {
         var settings = new AppSettings();
         settings.Sip.Port = 0;
@@ -28,10 +28,10 @@ public class WindowTests : StorageTest
         Ui.Click(page, "btnRun_Click");
         Assert.Contains("Configuration validation: OK", log.Text);
         Assert.Contains("Server: 127.0.0.1:5060", log.Text);
-    }
+    });
 
     [Fact]
-    public void The_main_window_shows_each_page_and_switches_to_compact_mode()
+    public void The_main_window_shows_each_page_and_switches_to_compact_mode() => Ui.Run(() =>
     {
         using var main = new MainForm();
         main.Show();
@@ -64,10 +64,10 @@ public class WindowTests : StorageTest
         Assert.True(main.Visible);
         Ui.Click(main, "trayExit_Click");
         Assert.True(main.IsDisposed);
-    }
+    });
 
     [Fact]
-    public void Calling_a_contact_fills_the_dial_pad()
+    public void Calling_a_contact_fills_the_dial_pad() => Ui.Run(() =>
     {
         new ContactService().Save(new[] { new ContactEntry { Name = "Sipho", Number = "2002" } });
         using var main = new MainForm();
@@ -79,5 +79,5 @@ public class WindowTests : StorageTest
 
         Assert.IsType<PhonePage>(Assert.Single(Ui.Field<Panel>(main, "pnlPageHost").Controls.Cast<Control>()));
         Assert.Equal("2002", Ui.Field<Label>(Ui.Field<PhonePage>(main, "_phonePage"), "lblNumber").Text);
-    }
+    });
 }

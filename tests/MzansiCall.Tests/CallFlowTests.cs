@@ -1,0 +1,104 @@
+using System.Diagnostics;
+using System.Reflection;
+using MzansiCall.Models;
+using MzansiCall.Services;
+using MzansiCall.Views;
+
+namespace MzansiCall.Tests;
+
+/// <summary>
+/// Calls through the pages and the main window as the program joins them, against sipp.
+/// </summary>
+public class CallFlowTests : StorageTest
+{
+    public CallFlowTests() => Environment.SetEnvironmentVariable("MZANSICALL_UPDATE_BASE_URL", "http://127.0.0.1:9");
+
+    /// <summary>
+    /// Runs the UI thread's messages until the condition holds, as the program's message loop would.
+    /// </summary>
+    private static void Pump(Func<bool> done, int seconds = 15)
+    {
+        for (var clock = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException();
+            Application.DoEvents();
+        }
+    }
+
+    /// <summary>
+    /// Waits for a task whose continuations come back to this (the UI) thread.
+    /// </summary>
+    private static void Wait(Task task)
+    {
+        Pump(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
+    private static CallRecord? EndedCall() => new CallHistoryService().Load().SingleOrDefault(r => r.EndedAt.HasValue);
+
+    [Fact]
+    public void A_call_dialled_on_the_phone_page_is_recorded_and_logged_with_its_recording() => Ui.Run(() =>
+    {
+        using var sipp = new Sipp("registrar.xml");
+        var settings = new AppSettings { Sip = sipp.Account() };
+        settings.Calls.RecordCalls = true;
+        using var sip = new SipService();
+        using var history = new CallHistoryPage();
+        using var page = new PhonePage();
+        page.Initialize(settings, sip, new SettingsService(), new RingtoneService(), history);
+        var registering = sip.RegisterAsync(settings.Sip);
+        Wait(registering);
+        Assert.True(registering.Result);
+
+        page.SetDialNumber("2000");
+        Wait((Task)typeof(PhonePage).GetMethod("PlaceCallAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, null)!);
+        Assert.True(sip.IsCallActive);
+        Assert.Equal("Recording", Ui.Field<Control>(page, "btnRecord").Text);
+
+        Thread.Sleep(300);
+        Ui.Click(page, "btnHangup_Click");
+        Pump(() => EndedCall() is not null);
+
+        var record = EndedCall()!;
+        Assert.Equal(("Outgoing", "2000", "Completed"), (record.Direction, record.Number, record.Status));
+        Assert.Equal(record.RecordingPath, Assert.Single(Directory.GetFiles(AppStorage.RecordingsFolder)));
+        Wait(sipp.SawAsync("BYE sip:"));
+    });
+
+    [Fact]
+    public void The_main_window_registers_on_startup_and_an_answered_incoming_call_is_logged() => Ui.Run(() =>
+    {
+        using var sipp = new Sipp("ringer.xml");
+        var settings = new AppSettings { Sip = sipp.Account() };
+        settings.Sip.RegisterOnStartup = true;
+        new SettingsService().Save(settings);
+
+        using var main = new MainForm();
+        Ui.AnswerNextDialog(DialogResult.Yes);
+        main.Show();
+        Pump(() => Ui.Field<Label>(main, "lblConnection").Text == "●  Registered");
+        Pump(() => EndedCall() is not null);
+
+        var record = EndedCall()!;
+        Assert.Equal(("Incoming", "3000", "Completed"), (record.Direction, record.Number, record.Status));
+        Assert.NotNull(record.AnsweredAt);
+        Wait(sipp.SawAsync("SIP/2.0 486 Busy"));
+    });
+
+    [Fact]
+    public void Do_not_disturb_rejects_an_incoming_call_and_logs_it() => Ui.Run(() =>
+    {
+        using var sipp = new Sipp("ringer.xml");
+        var settings = new AppSettings { Sip = sipp.Account() };
+        settings.Sip.RegisterOnStartup = true;
+        settings.Calls.DoNotDisturb = true;
+        new SettingsService().Save(settings);
+
+        using var main = new MainForm();
+        main.Show();
+        Pump(() => EndedCall() is not null);
+
+        Assert.Equal(("Incoming", "Rejected (DND)"), (EndedCall()!.Direction, EndedCall()!.Status));
+        Wait(sipp.SawAsync("SIP/2.0 486 Busy"));
+    });
+}
