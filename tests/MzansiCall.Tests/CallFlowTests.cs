@@ -101,4 +101,33 @@ public class CallFlowTests : StorageTest
         Assert.Equal(("Incoming", "Rejected (DND)"), (EndedCall()!.Direction, EndedCall()!.Status));
         Wait(sipp.SawAsync("SIP/2.0 486 Busy"));
     });
+
+    [Fact]
+    public void Auto_answer_rings_the_ringtone_through_its_delay_then_answers() => Ui.Run(() =>
+    {
+        using var sipp = new Sipp("ringer.xml");
+        var ringtone = Path.Combine(AppData, "ring.wav");
+        using (var writer = new NAudio.Wave.WaveFileWriter(ringtone, new NAudio.Wave.WaveFormat(8000, 16, 1)))
+            writer.Write(new byte[8000 * 2 * 5], 0, 8000 * 2 * 5);
+        var settings = new AppSettings { Sip = sipp.Account() };
+        settings.Sip.RegisterOnStartup = true;
+        settings.Calls.AutoAnswer = true;
+        settings.Calls.AutoAnswerDelaySeconds = 1;
+        settings.Ringtones.IncomingRingtonePath = ringtone;
+        new SettingsService().Save(settings);
+
+        using var main = new MainForm();
+        main.Show();
+        var sip = Ui.Field<SipService>(main, "_sipService");
+        var ringing = Ui.Field<RingtoneService>(main, "_ringtoneService");
+        Pump(() => ringing.IsPlaying);
+        Assert.False(sip.IsCallActive);
+        Pump(() => sip.IsCallActive);
+        Assert.False(ringing.IsPlaying);
+
+        Pump(() => EndedCall() is not null);
+        var record = EndedCall()!;
+        Assert.Equal("Completed", record.Status);
+        Assert.True(record.AnsweredAt - record.StartedAt >= TimeSpan.FromSeconds(1));
+    });
 }
