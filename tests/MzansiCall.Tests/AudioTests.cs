@@ -8,9 +8,7 @@ public class AudioTests : StorageTest
     [Fact]
     public void A_ringtone_preview_plays_to_its_end_and_a_missing_file_throws()
     {
-        var path = Path.Combine(AppData, "ring.wav");
-        using (var writer = new WaveFileWriter(path, new WaveFormat(8000, 16, 1)))
-            writer.Write(new byte[8000 * 2 * 3 / 10], 0, 8000 * 2 * 3 / 10);
+        var path = SilentWav(0.3);
         using var ringtone = new RingtoneService();
 
         ringtone.Play(path, 80);

@@ -34,6 +34,17 @@ public class CallFlowTests : StorageTest
         task.GetAwaiter().GetResult();
     }
 
+    /// <summary>
+    /// Saves settings that register on start-up with sipp's account, as a user would.
+    /// </summary>
+    private static void SaveStartupAccount(Sipp sipp, Action<AppSettings>? configure = null)
+    {
+        var settings = new AppSettings { Sip = sipp.Account() };
+        settings.Sip.RegisterOnStartup = true;
+        configure?.Invoke(settings);
+        new SettingsService().Save(settings);
+    }
+
     private static CallRecord? EndedCall() => new CallHistoryService().Load().SingleOrDefault(r => r.EndedAt.HasValue);
 
     [Fact]
@@ -69,9 +80,7 @@ public class CallFlowTests : StorageTest
     public void The_main_window_registers_on_startup_and_an_answered_incoming_call_is_logged() => Ui.Run(() =>
     {
         using var sipp = new Sipp("ringer.xml");
-        var settings = new AppSettings { Sip = sipp.Account() };
-        settings.Sip.RegisterOnStartup = true;
-        new SettingsService().Save(settings);
+        SaveStartupAccount(sipp);
 
         using var main = new MainForm();
         Ui.AnswerNextDialog(DialogResult.Yes);
@@ -89,10 +98,7 @@ public class CallFlowTests : StorageTest
     public void Do_not_disturb_rejects_an_incoming_call_and_logs_it() => Ui.Run(() =>
     {
         using var sipp = new Sipp("ringer.xml");
-        var settings = new AppSettings { Sip = sipp.Account() };
-        settings.Sip.RegisterOnStartup = true;
-        settings.Calls.DoNotDisturb = true;
-        new SettingsService().Save(settings);
+        SaveStartupAccount(sipp, settings => settings.Calls.DoNotDisturb = true);
 
         using var main = new MainForm();
         main.Show();
@@ -106,15 +112,12 @@ public class CallFlowTests : StorageTest
     public void Auto_answer_rings_the_ringtone_through_its_delay_then_answers() => Ui.Run(() =>
     {
         using var sipp = new Sipp("ringer.xml");
-        var ringtone = Path.Combine(AppData, "ring.wav");
-        using (var writer = new NAudio.Wave.WaveFileWriter(ringtone, new NAudio.Wave.WaveFormat(8000, 16, 1)))
-            writer.Write(new byte[8000 * 2 * 5], 0, 8000 * 2 * 5);
-        var settings = new AppSettings { Sip = sipp.Account() };
-        settings.Sip.RegisterOnStartup = true;
-        settings.Calls.AutoAnswer = true;
-        settings.Calls.AutoAnswerDelaySeconds = 1;
-        settings.Ringtones.IncomingRingtonePath = ringtone;
-        new SettingsService().Save(settings);
+        SaveStartupAccount(sipp, settings =>
+        {
+            settings.Calls.AutoAnswer = true;
+            settings.Calls.AutoAnswerDelaySeconds = 1;
+            settings.Ringtones.IncomingRingtonePath = SilentWav(5);
+        });
 
         using var main = new MainForm();
         main.Show();

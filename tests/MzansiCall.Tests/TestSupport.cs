@@ -21,6 +21,18 @@ public abstract class StorageTest
     }
 
     protected string AppData { get; }
+
+    /// <summary>
+    /// A silent 8 kHz mono WAV of the given length, as a ringtone.
+    /// </summary>
+    protected string SilentWav(double seconds)
+    {
+        var path = Path.Combine(AppData, "ring.wav");
+        var bytes = (int)(8000 * seconds) * 2;
+        using var writer = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(8000, 16, 1));
+        writer.Write(new byte[bytes], 0, bytes);
+        return path;
+    }
 }
 
 public static class Ui
