@@ -86,6 +86,8 @@ public class CallFlowTests : StorageTest
         Ui.AnswerNextDialog(DialogResult.Yes);
         main.Show();
         Pump(() => Ui.Field<Label>(main, "lblConnection").Text == "●  Registered");
+        var diagnostics = Ui.Field<DiagnosticsPage>(main, "_diagnosticsPage");
+        Pump(() => Ui.Field<RichTextBox>(diagnostics, "txtLog").Text.Contains("Registered successfully as 1001@127.0.0.1."));
         Pump(() => EndedCall() is not null);
 
         var record = EndedCall()!;
