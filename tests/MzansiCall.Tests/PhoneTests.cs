@@ -18,13 +18,18 @@ public class PhoneTests : StorageTest
             .Invoke(page, new object[] { message, key });
     }
 
+    private static PhonePage UnregisteredPage(SipService sip)
+    {
+        var page = new PhonePage();
+        page.Initialize(new AppSettings(), sip, new SettingsService(), new RingtoneService(), null);
+        return page;
+    }
+
     [Fact]
     public void The_dial_pad_and_keyboard_build_the_number_and_calling_needs_registration() => Ui.Run(() =>
     {
-        var settings = new AppSettings();
         using var sip = new SipService();
-        using var page = new PhonePage();
-        page.Initialize(settings, sip, new SettingsService(), new RingtoneService(), null);
+        using var page = UnregisteredPage(sip);
         var number = Ui.Field<Label>(page, "lblNumber");
 
         Dial(page, "1");
@@ -47,10 +52,8 @@ public class PhoneTests : StorageTest
     [Fact]
     public void Do_not_disturb_toggles_and_is_saved() => Ui.Run(() =>
     {
-        var settings = new AppSettings();
         using var sip = new SipService();
-        using var page = new PhonePage();
-        page.Initialize(settings, sip, new SettingsService(), new RingtoneService(), null);
+        using var page = UnregisteredPage(sip);
 
         Ui.Click(page, "btnDnd_Click");
 
