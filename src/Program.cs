@@ -10,6 +10,9 @@ static class Program
     {
         try
         {
+            // The legacy data copy runs only while the data folder is absent, so it comes before
+            // the first log line creates that folder.
+            AppStorage.EnsureFolders();
             StartupLogger.Write("Application starting.");
 
             // Updater mode returns before any UI setup or error handlers, so no window appears.

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using MzansiCall.Models;
 using MzansiCall.Services;
 
@@ -40,17 +41,43 @@ public class StorageTests : StorageTest
     }
 
     [Fact]
-    public void Factory_reset_removes_the_data_and_the_legacy_folder_is_copied_back()
+    public void A_start_copies_the_legacy_folder_and_factory_reset_removes_the_data()
     {
         var legacy = Path.Combine(AppData, "SolviRia", "Softphone");
         Directory.CreateDirectory(Path.Combine(legacy, "Recordings"));
         File.WriteAllText(Path.Combine(legacy, "contacts.json"), "[{\"Number\":\"1001\"}]");
 
-        AppStorage.EnsureFolders();
+        StartProgramUntilLogged("Starting MainForm message loop.");
         Assert.Equal("1001", Assert.Single(new ContactService().Load()).Number);
 
         new FactoryResetService().Reset();
         Assert.False(Directory.Exists(AppStorage.RootFolder));
         Assert.True(File.Exists(Path.Combine(legacy, "contacts.json")));
+    }
+
+    /// <summary>
+    /// Starts the built program with this test's AppData folder and stops it once the start-up
+    /// log has the given line.
+    /// </summary>
+    private void StartProgramUntilLogged(string line)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppContext.BaseDirectory, "MzansiCall.exe") + "\"") { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = AppData;
+        start.EnvironmentVariables["MZANSICALL_UPDATE_BASE_URL"] = "http://127.0.0.1:9/mzansicall";
+        var log = Path.Combine(AppData, "SolviRia", "MzansiCall", "Logs", "startup.log");
+        using var program = Process.Start(start)!;
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!(File.Exists(log) && File.ReadAllText(log).Contains(line)))
+            {
+                Assert.True(DateTime.UtcNow < deadline && !program.HasExited, "The program did not log: " + line);
+                Thread.Sleep(200);
+            }
+        }
+        finally
+        {
+            if (!program.HasExited) program.Kill();
+        }
     }
 }
