@@ -356,6 +356,8 @@ public class SIPTransport : IDisposable
 
     private static string Key(SIPHeader header, string method) => header.Branch + "|" + method;
 
+    private static string DialogAckKey(SIPHeader header, string? toTag) => $"{header.CallId}|{header.From?.FromTag}|{toTag}|{header.CSeq}";
+
     internal Task SendRawAsync(SIPHop hop, byte[] data) => hop.Channel.SendAsync(hop.Remote, hop.Host, data);
 
     internal SIPClientTransaction SendRequest(SIPRequest request, SIPHop hop, Action<SIPResponse>? provisional = null)
@@ -485,7 +487,8 @@ public class SIPTransport : IDisposable
     {
         if (request.Method == "ACK")
         {
-            if (_ackWaits.TryRemove(request.Header.CallId + "|" + request.Header.CSeq, out var wait))
+            if (_ackWaits.TryRemove(DialogAckKey(request.Header, request.Header.ToTag), out var wait)
+                || _ackWaits.TryRemove(Key(request.Header, "INVITE"), out wait))
                 wait.TrySetResult(request);
             return;
         }
@@ -513,13 +516,19 @@ public class SIPTransport : IDisposable
         var key = Key(request.Header, request.Method);
         if (_serverTransactions.ContainsKey(key)) _serverTransactions[key] = data;
         var send = () => request.Channel!.SendAsync(request.RemoteSIPEndPoint!.EndPoint, "", data);
-        _ = send();
         if (request.Method != "INVITE" || response.StatusCode < 200)
+        {
+            _ = send();
             return Task.FromResult<SIPRequest?>(null);
+        }
 
+        // The wait is in place before the response goes out, so a quick ACK finds it. RFC 3261
+        // matches the ACK of a 2xx by its dialog and CSeq number (12.2.2, 13.3.1.4), that of a
+        // non-2xx by the INVITE's transaction (17.2.3).
         var wait = new TaskCompletionSource<SIPRequest?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var ackKey = request.Header.CallId + "|" + request.Header.CSeq;
+        var ackKey = response.StatusCode < 300 ? DialogAckKey(request.Header, response.Header.ToTag) : Key(request.Header, "INVITE");
         _ackWaits[ackKey] = wait;
+        _ = send();
         _ = RepeatAsync(wait.Task, request.Channel!.Protocol == SIPProtocolsEnum.udp ? send : null, () => TimerB).ContinueWith(_ =>
         {
             _ackWaits.TryRemove(ackKey, out var _);

@@ -47,6 +47,21 @@ public class CallFlowTests : StorageTest
 
     private static CallRecord? EndedCall() => new CallHistoryService().Load().SingleOrDefault(r => r.EndedAt.HasValue);
 
+    /// <summary>
+    /// Waits until the phone page shows the answered call connected and then for its end. sipp
+    /// got the 200 OK once: its ACK came, so it was not repeated.
+    /// </summary>
+    private static CallRecord AnsweredCallEnds(MainForm main, Sipp sipp)
+    {
+        var phone = Ui.Field<PhonePage>(main, "_phonePage");
+        Pump(() => Ui.Field<Label>(phone, "lblIncomingMessage").Text == "Call connected");
+        Pump(() => EndedCall() is not null);
+        Assert.Equal(1, sipp.Messages("SIP/2.0 200 OK", "CSeq: 1 INVITE"));
+        var record = EndedCall()!;
+        Assert.Equal(("Incoming", "3000", "Completed"), (record.Direction, record.Number, record.Status));
+        return record;
+    }
+
     [Fact]
     public void A_call_dialled_on_the_phone_page_is_recorded_and_logged_with_its_recording() => Ui.Run(() =>
     {
@@ -88,11 +103,7 @@ public class CallFlowTests : StorageTest
         Pump(() => Ui.Field<Label>(main, "lblConnection").Text == "●  Registered");
         var diagnostics = Ui.Field<DiagnosticsPage>(main, "_diagnosticsPage");
         Pump(() => Ui.Field<RichTextBox>(diagnostics, "txtLog").Text.Contains("Registered successfully as 1001@127.0.0.1."));
-        Pump(() => EndedCall() is not null);
-
-        var record = EndedCall()!;
-        Assert.Equal(("Incoming", "3000", "Completed"), (record.Direction, record.Number, record.Status));
-        Assert.NotNull(record.AnsweredAt);
+        Assert.NotNull(AnsweredCallEnds(main, sipp).AnsweredAt);
         Wait(sipp.SawAsync("SIP/2.0 486 Busy"));
     });
 
@@ -130,9 +141,7 @@ public class CallFlowTests : StorageTest
         Pump(() => sip.IsCallActive);
         Assert.False(ringing.IsPlaying);
 
-        Pump(() => EndedCall() is not null);
-        var record = EndedCall()!;
-        Assert.Equal("Completed", record.Status);
+        var record = AnsweredCallEnds(main, sipp);
         Assert.True(record.AnsweredAt - record.StartedAt >= TimeSpan.FromSeconds(1));
     });
 }

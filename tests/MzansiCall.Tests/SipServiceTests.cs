@@ -94,6 +94,7 @@ public sealed class SipServiceTests : IDisposable
         Assert.True(await Within(_ended.Task));
         Assert.False(_sip.IsCallActive);
         await sipp.SawAsync("CSeq: 2 BYE", times: 2);
+        Assert.Equal(1, sipp.Messages("SIP/2.0 200 OK", "CSeq: 1 INVITE"));
     }
 
     [Fact]

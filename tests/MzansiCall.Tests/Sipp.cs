@@ -115,6 +115,11 @@ internal sealed class Sipp : IDisposable
         throw new Xunit.Sdk.XunitException($"sipp's messages do not hold \"{text}\" {times} time(s); log {_log}");
     }
 
+    /// <summary>How many of sipp's logged messages have the given first line and hold the text.</summary>
+    public int Messages(string firstLine, string text) =>
+        Read().Split(new[] { "-----------------------------------------------" }, StringSplitOptions.None)
+            .Count(message => message.Contains("\n\n" + firstLine + "\n") && message.Contains(text));
+
     private string Read()
     {
         using var stream = new FileStream(_log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
