@@ -88,8 +88,8 @@ public sealed class SIPUDPChannel : SIPChannel
     public override void Dispose() => _socket.Close();
 }
 
-/// <summary>SIP over TCP, or TLS through SslStream: a connection to each far end, opened when first needed.</summary>
-public sealed class SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol, bool reuseAddress, bool noDelay) : SIPChannel(protocol)
+/// <summary>SIP over TCP: a connection to each far end, opened when first needed. The protocol only tags the channel.</summary>
+public class SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol, bool reuseAddress, bool noDelay) : SIPChannel(protocol)
 {
     private readonly ConcurrentDictionary<string, Task<(Stream Stream, string HostPort)>> _connections = new();
 
@@ -108,13 +108,7 @@ public sealed class SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol
             client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, reuseAddress);
             client.Client.Bind(endPoint);
             await client.ConnectAsync(remote.Address, remote.Port);
-            Stream stream = client.GetStream();
-            if (Protocol == SIPProtocolsEnum.tls)
-            {
-                var ssl = new SslStream(stream);
-                await ssl.AuthenticateAsClientAsync(host);
-                stream = ssl;
-            }
+            var stream = await OnConnectedAsync(client.GetStream(), host);
 
             var hostPort = $"{RouteAddress(remote.Address)}:{((IPEndPoint)client.Client.LocalEndPoint).Port}";
             _ = Task.Run(() => ReadLoopAsync(stream, remote, hostPort));
@@ -165,6 +159,9 @@ public sealed class SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol
         return message;
     }
 
+    /// <summary>The stream messages go over once connected: the plain connection here.</summary>
+    protected virtual Task<Stream> OnConnectedAsync(Stream stream, string host) => Task.FromResult(stream);
+
     internal override async Task SendAsync(IPEndPoint remote, string host, byte[] data)
     {
         var (stream, _) = await ConnectionAsync(remote, host);
@@ -178,6 +175,17 @@ public sealed class SIPTCPChannel(IPEndPoint endPoint, SIPProtocolsEnum protocol
     {
         foreach (var connection in _connections.Values.Where(c => c.Status == TaskStatus.RanToCompletion))
             connection.Result.Stream.Dispose();
+    }
+}
+
+/// <summary>SIP over TLS: a TCP channel whose connections go through SslStream, checking the server's certificate for its host name.</summary>
+public sealed class SIPTLSChannel(IPEndPoint endPoint) : SIPTCPChannel(endPoint, SIPProtocolsEnum.tls, false, false)
+{
+    protected override async Task<Stream> OnConnectedAsync(Stream stream, string host)
+    {
+        var ssl = new SslStream(stream);
+        await ssl.AuthenticateAsClientAsync(host);
+        return ssl;
     }
 }
 
