@@ -264,6 +264,7 @@ public class MainForm : Form
     private readonly DiagnosticsPage _diagnosticsPage = new();
     private bool _sidebarCollapsed;
     private bool _allowExit;
+    private bool _sipDisconnected;
     private Rectangle _expandedBounds;
     private Size _expandedMinimumSize;
 
@@ -825,9 +826,11 @@ public class MainForm : Form
             MessageBoxButtons.OK,
             MessageBoxIcon.Information);
 
-        // _allowExit is set so the close raised by Application.Restart is handled as a final exit.
-        // Environment.Exit then ends this process without waiting for pending work.
+        // _allowExit is set so the close raised by Application.Restart is handled as a final exit,
+        // and SIP was disconnected above. Environment.Exit then ends this process without waiting
+        // for pending work.
         _allowExit = true;
+        _sipDisconnected = true;
         notifyIcon.Visible = false;
         Application.Restart();
         Environment.Exit(0);
@@ -842,9 +845,10 @@ public class MainForm : Form
             _allowExit = true;
         }
 
-        // Proper exit: clean up SIP
-        if (_allowExit)
+        // Proper exit: clean up SIP. The close waits for the disconnect, then is made again.
+        if (_allowExit && !_sipDisconnected)
         {
+            e.Cancel = true;
             try
             {
                 await _sipService.DisconnectAsync(sendUnregister: true);
@@ -853,7 +857,9 @@ public class MainForm : Form
             {
                 // ignore
             }
+            _sipDisconnected = true;
             notifyIcon.Visible = false;
+            BeginInvoke(new Action(Close));
         }
     }
 

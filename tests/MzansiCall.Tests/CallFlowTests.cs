@@ -1,8 +1,8 @@
-using System.Diagnostics;
 using System.Reflection;
 using MzansiCall.Models;
 using MzansiCall.Services;
 using MzansiCall.Views;
+using static MzansiCall.Tests.Ui;
 
 namespace MzansiCall.Tests;
 
@@ -12,27 +12,6 @@ namespace MzansiCall.Tests;
 public class CallFlowTests : StorageTest
 {
     public CallFlowTests() => Environment.SetEnvironmentVariable("MZANSICALL_UPDATE_BASE_URL", "http://127.0.0.1:9");
-
-    /// <summary>
-    /// Runs the UI thread's messages until the condition holds, as the program's message loop would.
-    /// </summary>
-    private static void Pump(Func<bool> done, int seconds = 15)
-    {
-        for (var clock = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException();
-            Application.DoEvents();
-        }
-    }
-
-    /// <summary>
-    /// Waits for a task whose continuations come back to this (the UI) thread.
-    /// </summary>
-    private static void Wait(Task task)
-    {
-        Pump(() => task.IsCompleted);
-        task.GetAwaiter().GetResult();
-    }
 
     /// <summary>
     /// Saves settings that register on start-up with sipp's account, as a user would.
@@ -105,6 +84,25 @@ public class CallFlowTests : StorageTest
         Pump(() => Ui.Field<RichTextBox>(diagnostics, "txtLog").Text.Contains("Registered successfully as 1001@127.0.0.1."));
         Assert.NotNull(AnsweredCallEnds(main, sipp).AnsweredAt);
         Wait(sipp.SawAsync("SIP/2.0 486 Busy"));
+    });
+
+    [Fact]
+    public void Closing_the_window_disconnects_sip_before_it_closes() => Ui.Run(() =>
+    {
+        using var sipp = new Sipp("registrar.xml");
+        SaveStartupAccount(sipp);
+        using var main = new MainForm();
+        main.Show();
+        Pump(() => Ui.Field<Label>(main, "lblConnection").Text == "●  Registered");
+        var sip = Ui.Field<SipService>(main, "_sipService");
+        object? transportAtClose = "not closed";
+        main.FormClosed += (_, _) => transportAtClose = Ui.Field<object?>(sip, "_sipTransport");
+
+        main.Close();
+        Pump(() => main.IsDisposed);
+
+        Assert.Null(transportAtClose);
+        Wait(sipp.SawAsync("Expires: 0", times: 2));
     });
 
     [Fact]

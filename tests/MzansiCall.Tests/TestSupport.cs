@@ -65,6 +65,27 @@ public static class Ui
         failure?.Throw();
     }
 
+    /// <summary>
+    /// Runs the UI thread's messages until the condition holds, as the program's message loop would.
+    /// </summary>
+    public static void Pump(Func<bool> done, int seconds = 15)
+    {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); !done(); Thread.Sleep(20))
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException();
+            Application.DoEvents();
+        }
+    }
+
+    /// <summary>
+    /// Waits for a task whose continuations come back to this (the UI) thread.
+    /// </summary>
+    public static void Wait(Task task)
+    {
+        Pump(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
     public static T Field<T>(object owner, string name)
         => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 

@@ -63,7 +63,8 @@ public class WindowTests : StorageTest
         Ui.Click(main, "trayOpen_Click");
         Assert.True(main.Visible);
         Ui.Click(main, "trayExit_Click");
-        Assert.True(main.IsDisposed);
+        // The window closes once SIP is disconnected.
+        Ui.Pump(() => main.IsDisposed);
     });
 
     [Fact]
