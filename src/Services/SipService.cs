@@ -666,7 +666,7 @@ public sealed class SipService : IDisposable
                 break;
 
             case "TLS":
-                transport.AddSIPChannel(new SIPTCPChannel(new IPEndPoint(IPAddress.Any, 0), SIPProtocolsEnum.tls, false, false));
+                transport.AddSIPChannel(new SIPTLSChannel(new IPEndPoint(IPAddress.Any, 0)));
                 break;
 
             case "WSS":

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using MzansiCall.Models;
 using MzansiCall.Services;
 
 namespace MzansiCall.Tests;
@@ -41,6 +44,23 @@ public sealed class SipServiceTests : IDisposable
         await _sip.DisconnectAsync(sendUnregister: true);
         Assert.False(_sip.IsRegistered);
         await sipp.SawAsync("Expires: 0");
+    }
+
+    [Fact]
+    public async Task Tls_registration_starts_with_a_tls_handshake()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var account = new SipSettings { SipServer = "127.0.0.1", Domain = "127.0.0.1", Port = ((IPEndPoint)server.LocalEndpoint).Port, Transport = "TLS", Username = "1001", Login = "1001", Password = "secret" };
+
+        _ = _sip.RegisterAsync(account);
+        using var connection = await Within(server.AcceptTcpClientAsync());
+        var first = new byte[1];
+        await Within(connection.GetStream().ReadAsync(first, 0, 1));
+        server.Stop();
+
+        // A TLS handshake record, not the plain text of a REGISTER.
+        Assert.Equal(0x16, first[0]);
     }
 
     [Fact]
