@@ -82,7 +82,7 @@ public class UpdateRequiredForm : Form
     private async void btnUpdate_Click(object? sender, EventArgs e)
     {
         // Both buttons stay disabled during the download so a second download can't start and
-        // "later" can't be pressed.
+        // "later" can't be pressed; a failed or cancelled download enables them again.
         btnUpdate.Enabled = false;
         btnLater.Enabled = false;
         lblError.Visible = false;
@@ -113,6 +113,8 @@ public class UpdateRequiredForm : Form
         {
             lblError.Text = "The update was cancelled.";
             lblError.Visible = true;
+            btnUpdate.Enabled = true;
+            btnLater.Enabled = true;
         }
         catch (Exception ex)
         {

@@ -90,6 +90,30 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public void A_mandatory_update_whose_download_times_out_can_be_retried() => Ui.Run(() =>
+    {
+        Publish("1.0.1", Encoding.UTF8.GetBytes("program"));
+        using var service = new UpdateService();
+        Ui.Field<System.Net.Http.HttpClient>(service, "_http").Timeout = TimeSpan.FromSeconds(1);
+        var result = Task.Run(service.CheckAsync).Result;
+        result.Mandatory = true;
+        // A server on this machine that takes the request and never answers.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        result.Update!.DownloadUrl = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/MzansiCall.exe";
+
+        using var form = new UpdateRequiredForm(result, service);
+        form.Show();
+        Ui.Click(form, "btnUpdate_Click");
+        var error = Ui.Field<System.Windows.Forms.Label>(form, "lblError");
+        Ui.Pump(() => error.Visible);
+        silent.Stop();
+
+        Assert.Equal("The update was cancelled.", error.Text);
+        Assert.True(Ui.Field<Control>(form, "btnUpdate").Enabled);
+    });
+
+    [Fact]
     public async Task UpdaterModeRefusesMissingArgumentsAndSource()
     {
         var target = Path.Combine(_temp, "MzansiCall.exe");
