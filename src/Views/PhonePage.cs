@@ -205,11 +205,13 @@ public class PhonePage : UserControl
 
         if (_settings.Calls.AutoAnswer)
         {
-            // After the delay, the answer is attempted whatever happened in the meantime.
+            // After the delay, the call is answered only while it still waits: the user may have
+            // answered or rejected it, or the caller hung up, in the meantime.
             if (_settings.Calls.AutoAnswerDelaySeconds > 0)
                 await Task.Delay(TimeSpan.FromSeconds(_settings.Calls.AutoAnswerDelaySeconds));
 
-            await AnswerPendingIncomingAsync();
+            if (_sipService.HasIncomingCall)
+                await AnswerPendingIncomingAsync();
             return false;
         }
 

@@ -142,4 +142,22 @@ public class CallFlowTests : StorageTest
         var record = AnsweredCallEnds(main, sipp);
         Assert.True(record.AnsweredAt - record.StartedAt >= TimeSpan.FromSeconds(1));
     });
+
+    [Fact]
+    public void Answering_by_hand_during_the_auto_answer_delay_keeps_the_call() => Ui.Run(() =>
+    {
+        using var sipp = new Sipp("ringer.xml");
+        SaveStartupAccount(sipp, settings =>
+        {
+            settings.Calls.AutoAnswer = true;
+            settings.Calls.AutoAnswerDelaySeconds = 1;
+        });
+
+        using var main = new MainForm();
+        main.Show();
+        Pump(() => Ui.Field<SipService>(main, "_sipService").HasIncomingCall);
+        Ui.Click(Ui.Field<PhonePage>(main, "_phonePage"), "btnAnswer_Click");
+
+        AnsweredCallEnds(main, sipp);
+    });
 }
