@@ -286,9 +286,9 @@ public sealed class SipService : IDisposable
             return false;
         }
 
-        // Only one call at a time is supported. An outgoing, ringing or established call blocks a
-        // new one.
-        if (_userAgent.IsCallActive || _userAgent.IsCalling || _userAgent.IsRinging)
+        // Only one call at a time is supported. An outgoing, ringing, established or pending
+        // incoming call blocks a new one.
+        if (_userAgent.IsCallActive || _userAgent.IsCalling || _userAgent.IsRinging || _pendingIncomingRequest != null)
         {
             CallStateChanged?.Invoke(this, "Another call is already in progress.");
             return false;

@@ -427,7 +427,7 @@ public class PhonePage : UserControl
             return;
         }
 
-        if (_sipService.IsCallActive || _sipService.IsCalling || _sipService.IsRinging)
+        if (_sipService.IsCallActive || _sipService.IsCalling || _sipService.IsRinging || _sipService.HasIncomingCall)
             return;
 
         // The attempt is logged before dialling, so a failed call is still recorded.
