@@ -23,5 +23,5 @@ public sealed class CallRecord
     /// mm:ss, or hh:mm:ss from an hour.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public string DurationText => Duration.TotalHours >= 1 ? Duration.ToString(@"hh\:mm\:ss") : Duration.ToString(@"mm\:ss");
+    public string DurationText => Duration.TotalHours >= 1 ? $@"{(int)Duration.TotalHours:00}:{Duration:mm\:ss}" : Duration.ToString(@"mm\:ss");
 }

@@ -105,9 +105,10 @@ public partial class CallHistoryPage : UserControl
         lblTotalValue.Text = _records.Count.ToString();
         // Any status containing "Missed", in any case, counts as missed.
         lblMissedValue.Text = _records.Count(r => r.Status.Contains("Missed", StringComparison.OrdinalIgnoreCase)).ToString();
-        // Talk time is the sum of all durations; e.g. 3725 s shows 01:02:05 and 125 s shows 02:05.
+        // Talk time is the sum of all durations; e.g. 3725 s shows 01:02:05, 125 s shows 02:05
+        // and 26 hours show 26:00:00.
         var talk = TimeSpan.FromSeconds(_records.Sum(r => r.Duration.TotalSeconds));
-        lblTalkValue.Text = talk.TotalHours >= 1 ? talk.ToString(@"hh\:mm\:ss") : talk.ToString(@"mm\:ss");
+        lblTalkValue.Text = talk.TotalHours >= 1 ? $@"{(int)talk.TotalHours:00}:{talk:mm\:ss}" : talk.ToString(@"mm\:ss");
         UpdateRecordingButton();
         UpdateScrollBar();
     }

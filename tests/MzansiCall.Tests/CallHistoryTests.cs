@@ -31,6 +31,18 @@ public class CallHistoryTests : StorageTest
     });
 
     [Fact]
+    public void Talk_time_of_a_day_or_more_keeps_every_hour() => Ui.Run(() =>
+    {
+        var start = new DateTime(2026, 1, 1, 8, 0, 0);
+        new CallHistoryService().Save(new[] { 13, 13 }.Select(hours =>
+            new Models.CallRecord { Status = "Completed", StartedAt = start, AnsweredAt = start, EndedAt = start.AddHours(hours).AddSeconds(5) }));
+
+        using var page = new CallHistoryPage();
+
+        Assert.Equal("26:00:10", Ui.Field<Label>(page, "lblTalkValue").Text);
+    });
+
+    [Fact]
     public void Duration_counts_connected_time_only()
     {
         var start = new DateTime(2026, 1, 1, 10, 0, 0);
@@ -38,6 +50,8 @@ public class CallHistoryTests : StorageTest
         Assert.Equal("02:05", record.DurationText);
         record.EndedAt = start.AddSeconds(3735);
         Assert.Equal("01:02:05", record.DurationText);
+        record.EndedAt = start.AddHours(25).AddSeconds(10);
+        Assert.Equal("25:00:00", record.DurationText);
         record.AnsweredAt = null;
         Assert.Equal(TimeSpan.Zero, record.Duration);
     }
