@@ -28,6 +28,9 @@ public partial class CallHistoryPage : UserControl
 
     public Guid BeginCall(string direction, string number)
     {
+        // Call events from another thread change the records on the UI thread, where the grid
+        // reads them.
+        if (InvokeRequired) return (Guid)Invoke(new Func<Guid>(() => BeginCall(direction, number)));
         var record = new CallModel
         {
             Direction = direction,
@@ -42,6 +45,7 @@ public partial class CallHistoryPage : UserControl
 
     public void MarkAnswered(Guid id)
     {
+        if (InvokeRequired) { Invoke(new Action(() => MarkAnswered(id))); return; }
         var record = Find(id);
         // Unknown ids, such as a call from a cleared history, are ignored.
         if (record == null) return;
@@ -53,6 +57,7 @@ public partial class CallHistoryPage : UserControl
     public void CompleteCall(Guid? id, string status, string? recordingPath = null)
     {
         if (id == null) return;
+        if (InvokeRequired) { Invoke(new Action(() => CompleteCall(id, status, recordingPath))); return; }
         var record = Find(id.Value);
         // A call that has already ended is left as it is, so a second completion never overwrites
         // its status or end time.
