@@ -93,9 +93,10 @@ public class ContactsPage : UserControl
 
     private void LoadSelectedContact()
     {
-        _selectedContact = lstContacts.SelectedItem as ContactEntry;
-        // An empty selection, such as the one a refresh causes, leaves the editor text as it was.
-        if (_selectedContact is null) return;
+        // An empty selection, such as the one a refresh causes, leaves the editor and the contact
+        // it shows as they were, so Save still updates that contact.
+        if (lstContacts.SelectedItem is not ContactEntry selected) return;
+        _selectedContact = selected;
 
         txtName.Text = _selectedContact.Name;
         txtNumber.Text = _selectedContact.Number;
@@ -146,13 +147,11 @@ public class ContactsPage : UserControl
         _selectedContact.Notes = txtNotes.Text.Trim();
 
         _contactService.Save(_contacts);
-        // Capture the Id now, because clearing the list during the refresh fires
-        // SelectedIndexChanged, which sets _selectedContact to null.
         var savedId = _selectedContact.Id;
         RefreshContactList();
 
-        // Reselecting by Id reloads the editor and restores _selectedContact. If the search text
-        // hides the saved contact, nothing is selected and _selectedContact stays null.
+        // Reselecting by Id reloads the editor. If the search text hides the saved contact,
+        // nothing is selected and the editor keeps it.
         for (var i = 0; i < lstContacts.Items.Count; i++)
         {
             if (lstContacts.Items[i] is ContactEntry item && item.Id == savedId)
