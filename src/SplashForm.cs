@@ -89,6 +89,9 @@ public class SplashForm : Form
     {
         if (disposing && components is not null)
             components.Dispose();
+        // The timer is not in components; stopping it here keeps an early close from ticking on.
+        if (disposing)
+            _timer.Dispose();
         base.Dispose(disposing);
     }
 
