@@ -155,8 +155,9 @@ public class CallFlowTests : StorageTest
 
         using var main = new MainForm();
         main.Show();
-        Pump(() => Ui.Field<SipService>(main, "_sipService").HasIncomingCall);
-        Ui.Click(Ui.Field<PhonePage>(main, "_phonePage"), "btnAnswer_Click");
+        var phone = Ui.Field<PhonePage>(main, "_phonePage");
+        Pump(() => Ui.Field<Label>(phone, "lblIncomingNumber").Text == "3000");
+        Ui.Click(phone, "btnAnswer_Click");
 
         AnsweredCallEnds(main, sipp);
     });
