@@ -19,9 +19,12 @@ public sealed class CallRecord
         ? EndedAt.Value - AnsweredAt.Value
         : TimeSpan.Zero;
 
-    /// <summary>
-    /// mm:ss, or hh:mm:ss from an hour.
-    /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public string DurationText => Duration.TotalHours >= 1 ? $@"{(int)Duration.TotalHours:00}:{Duration:mm\:ss}" : Duration.ToString(@"mm\:ss");
+    public string DurationText => FormatDuration(Duration);
+
+    /// <summary>
+    /// mm:ss, or hh:mm:ss from an hour, with every hour counted (26 hours show 26:00:00).
+    /// </summary>
+    public static string FormatDuration(TimeSpan duration)
+        => duration.TotalHours >= 1 ? $@"{(int)duration.TotalHours:00}:{duration:mm\:ss}" : duration.ToString(@"mm\:ss");
 }

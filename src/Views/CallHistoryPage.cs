@@ -113,7 +113,7 @@ public partial class CallHistoryPage : UserControl
         // Talk time is the sum of all durations; e.g. 3725 s shows 01:02:05, 125 s shows 02:05
         // and 26 hours show 26:00:00.
         var talk = TimeSpan.FromSeconds(_records.Sum(r => r.Duration.TotalSeconds));
-        lblTalkValue.Text = talk.TotalHours >= 1 ? $@"{(int)talk.TotalHours:00}:{talk:mm\:ss}" : talk.ToString(@"mm\:ss");
+        lblTalkValue.Text = CallModel.FormatDuration(talk);
         UpdateRecordingButton();
         UpdateScrollBar();
     }
