@@ -21,7 +21,7 @@ public class SettingsPage : UserControl
     private System.Windows.Forms.TabPage tabAccount;
     private System.Windows.Forms.TabPage tabAudio;
     private System.Windows.Forms.TabPage tabCalls;
-    private System.Windows.Forms.TabPage tabAppearance;
+    private System.Windows.Forms.TabPage tabApplication;
     private Guna.UI2.WinForms.Guna2ComboBox cmbProfiles;
     private Guna.UI2.WinForms.Guna2Button btnLoadProfile;
     private Guna.UI2.WinForms.Guna2Button btnSaveProfile;
@@ -359,7 +359,7 @@ tabSettings = new Guna.UI2.WinForms.Guna2TabControl();
 tabAccount = new System.Windows.Forms.TabPage();
 tabAudio = new System.Windows.Forms.TabPage();
 tabCalls = new System.Windows.Forms.TabPage();
-tabAppearance = new System.Windows.Forms.TabPage();
+tabApplication = new System.Windows.Forms.TabPage();
 cmbProfiles = NewCombo();
 btnLoadProfile = NewDarkButton("Load");
 btnSaveProfile = NewAccentButton("Save Profile");
@@ -426,11 +426,11 @@ tabSettings.TabMenuOrientation = Guna.UI2.WinForms.TabMenuOrientation.VerticalLe
 ConfigureTab(tabAccount, "SIP & Profiles");
 ConfigureTab(tabAudio, "Audio & Recordings");
 ConfigureTab(tabCalls, "Calls & Network");
-ConfigureTab(tabAppearance, "Application");
+ConfigureTab(tabApplication, "Application");
 tabSettings.Controls.Add(tabAccount);
 tabSettings.Controls.Add(tabAudio);
 tabSettings.Controls.Add(tabCalls);
-tabSettings.Controls.Add(tabAppearance);
+tabSettings.Controls.Add(tabApplication);
 
 // SIP
 tabAccount.Controls.Add(MakeLabel("Saved SIP profiles", 42, 26, 9f, true, Theme.Muted));
@@ -520,10 +520,10 @@ chkKeepAlive.Location = new System.Drawing.Point(540, 278);
 tabCalls.Controls.AddRange(new Control[] { chkIce, chkKeepAlive });
 
 // Application
-tabAppearance.Controls.Add(MakeLabel("Startup", 34, 34, 15f, true, Theme.Text));
+tabApplication.Controls.Add(MakeLabel("Startup", 34, 34, 15f, true, Theme.Text));
 chkStartWindows.Location = new System.Drawing.Point(34, 82);
 chkStartMinimized.Location = new System.Drawing.Point(34, 128);
-tabAppearance.Controls.AddRange(new Control[] { chkStartWindows, chkStartMinimized });
+tabApplication.Controls.AddRange(new Control[] { chkStartWindows, chkStartMinimized });
 var updateCard = new Guna.UI2.WinForms.Guna2Panel(){Location=new System.Drawing.Point(34,196),Size=new System.Drawing.Size(450,230),BorderRadius=16,FillColor=Theme.Surface2,BorderColor=Theme.Danger,BorderThickness=1};
 updateCard.Controls.Add(MakeLabel("Software Updates", 24, 22, 15f, true, Theme.Text));
 updateCard.Controls.Add(MakeLabel("Check the Northwind Labs update server for a newer release.", 24, 62, 8.8f, false, Theme.Muted));
@@ -533,7 +533,7 @@ lblUpdateStatus.Font=Theme.Font(8.8f,System.Drawing.FontStyle.Bold); lblUpdateSt
 btnCheckUpdates.Location=new System.Drawing.Point(24,150); btnCheckUpdates.Size=new System.Drawing.Size(190,46);
 btnCheckUpdates.Click+=btnCheckUpdates_Click;
 updateCard.Controls.Add(lblUpdateStatus); updateCard.Controls.Add(btnCheckUpdates);
-tabAppearance.Controls.Add(updateCard);
+tabApplication.Controls.Add(updateCard);
 var resetCard = new Guna.UI2.WinForms.Guna2Panel(){Location=new System.Drawing.Point(540,196),Size=new System.Drawing.Size(470,230),BorderRadius=16,FillColor=Theme.Surface2,BorderColor=Theme.Danger,BorderThickness=1};
 resetCard.Controls.Add(MakeLabel("Factory Reset", 24, 22, 15f, true, Theme.Text));
 resetCard.Controls.Add(MakeLabel("Clear Everything permanently removes settings, SIP profiles,", 24, 62, 8.8f, false, Theme.Muted));
@@ -542,10 +542,10 @@ btnFactoryReset.Location = new System.Drawing.Point(24, 150);
 btnFactoryReset.Size = new System.Drawing.Size(190, 46);
 btnFactoryReset.Click += btnFactoryReset_Click;
 resetCard.Controls.Add(btnFactoryReset);
-tabAppearance.Controls.Add(resetCard);
+tabApplication.Controls.Add(resetCard);
 var credits=MakeLabel("MzansiCall  •  Developed by Northwind Labs",34,526,8.7f,false,Theme.Muted);
 credits.AutoSize=true; credits.BackColor=System.Drawing.Color.Transparent;
-tabAppearance.Controls.Add(credits);
+tabApplication.Controls.Add(credits);
 
 Controls.Add(lblTitle); Controls.Add(lblSubtitle); Controls.Add(btnSaveSettings); Controls.Add(tabSettings);
 ResumeLayout(false); PerformLayout();
