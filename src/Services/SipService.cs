@@ -306,13 +306,13 @@ public sealed class SipService : IDisposable
 
             CallStateChanged?.Invoke(this, "Calling " + number + "...");
 
-            var call = await _userAgent.Call(
+            var connected = await _userAgent.Call(
                 destination,
                 authId,
                 _currentSettings.Password,
                 _mediaSession);
 
-            if (call == true)
+            if (connected)
             {
                 CallStateChanged?.Invoke(this, "Connected to " + number + ".");
                 return true;
