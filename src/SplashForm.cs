@@ -139,7 +139,6 @@ public class SplashForm : Form
         picLogo.FillColor = Color.Transparent;
         picLogo.UseTransparentBackground = true;
 
-        lblTitle.AutoSize  = true;
         lblTitle.BackColor = Color.Transparent;
         lblTitle.AutoSize  = false;
         lblTitle.Location  = new Point(58, 188);
